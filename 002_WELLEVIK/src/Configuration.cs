@@ -1,0 +1,52 @@
+using System.Drawing;
+
+namespace WELLEVIK
+{
+    public class Configuration
+    {
+        public Configuration(int rozmiar1, int rozmiar2)
+        {
+            Rozmiar1 = rozmiar1;
+            Rozmiar2 = rozmiar2;
+        }
+
+        public int Rozmiar1 { get; set; }
+        public int Rozmiar2 { get; set; }
+        /// <summary>
+        /// Fits the source aspect into Rozmiar1 by Rozmiar2, width first and then height if too
+        /// tall, each side at least 1. Example: 4000x3000 into 800x800 gives 800x600. Returns null
+        /// for an empty box or a result not strictly smaller in both dimensions.
+        /// </summary>
+        Rectangle? _GetRectangle(int srcWidth, int srcHeight)
+        {
+            Rectangle rect = new Rectangle();
+
+            int w2 = 0;
+            int h2 = 0;
+
+            var w = Rozmiar1 - w2;
+            if (w <= 0) return null;
+            var h = (int)((float)w * srcHeight / srcWidth + 0.5f);
+            if (h == 0) h = 1;
+            if (h+h2 > Rozmiar2)
+            {
+                h = Rozmiar2 - h2;
+                if (h <= 0) return null;
+                w = (int)((float)h * srcWidth / srcHeight + 0.5f);
+                if (w == 0) w = 1;
+            }
+
+            rect = new Rectangle(0, 0, w, h);
+            if (w >= srcWidth || h >= srcHeight) return null;
+
+
+            return rect;
+
+        }
+
+        public Rectangle? GetRectangle(int srcWidth, int srcHeight)
+        {
+            return _GetRectangle(srcWidth, srcHeight);
+        }
+    }
+}
