@@ -186,7 +186,7 @@ namespace WELLEVIK
             if (ext == ".jpg" || ext == ".jpeg" || ext == ".jpe" || ext == ".jfif")
                 return ImageType.JPEG;
             if (ext == ".png")
-                return ImageType.RAW;
+                return ImageType.PNG;
             if (ext == ".exr")
                 return ImageType.EXR;
             if (ext == ".hdr")

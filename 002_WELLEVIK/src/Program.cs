@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using WELLEVIK.Properties;
 
 namespace WELLEVIK
 {
@@ -165,19 +166,7 @@ namespace WELLEVIK
                 // them.
                 Parameters.SetValues(parameters);
 
-                if (commandLine.Tiff)
-                {
-                    if (commandLine.Tiff16)
-                        _HDR.SaveTiff16(commandLine.OutputFilePath, commandLine.ConvertProfile, parameters);
-                    else
-                        _HDR.SaveTiff8(commandLine.OutputFilePath, commandLine.ConvertProfile, parameters);
-                }
-                else
-                {
-                    // JPEG quality is fixed at 95.
-                    int? quality = 95;
-                    _HDR.SaveJpeg(commandLine.OutputFilePath, quality.Value, commandLine.ConvertProfile, parameters);
-                }
+                Save(commandLine, parameters);
 
                 if (commandLine.ExternalEditorPath != null)
                 {
@@ -204,6 +193,28 @@ namespace WELLEVIK
             }
 
             Console.ForegroundColor = ConsoleColor.White;
+        }
+
+        /// <summary>
+        /// Saves _HDR in the format the command line asks for. A method of its own, so that a
+        /// runtime that cannot load HDRManager fails here, inside Master's error handling, and not
+        /// when it compiles Master.
+        /// </summary>
+        private static void Save(CommandLine commandLine, Parameters parameters)
+        {
+            if (commandLine.Tiff)
+            {
+                if (commandLine.Tiff16)
+                    _HDR.SaveTiff16(commandLine.OutputFilePath, commandLine.ConvertProfile, parameters);
+                else
+                    _HDR.SaveTiff8(commandLine.OutputFilePath, commandLine.ConvertProfile, parameters);
+            }
+            else
+            {
+                // JPEG quality is fixed at 95.
+                int? quality = 95;
+                _HDR.SaveJpeg(commandLine.OutputFilePath, quality.Value, commandLine.ConvertProfile, parameters);
+            }
         }
 
         /// <summary>
