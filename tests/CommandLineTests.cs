@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -9,18 +8,11 @@ namespace WELLEVIK.Tests
         [Fact]
         public void HelpWithAFilePrintsTheOptions()
         {
-            string file = TestImages.Pattern("help.jpg", 16, 16, 1);
-            Process process = new Process();
-            process.StartInfo.FileName = "mono";
-            process.StartInfo.Arguments = "\"" + Path.Combine(Program.Path, "BRIVAVIK-HDR.exe") + "\" -h \"" + file + "\"";
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.RedirectStandardInput = true;
-            process.Start();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            string file = TestFiles.Pattern("help.jpg", 16, 16, 1);
+            int exitCode;
+            string output = TestFiles.Run("mono", "\"" + Path.Combine(Program.Path, "BRIVAVIK-HDR.exe") + "\" -h \"" + file + "\"", out exitCode);
 
-            Assert.Equal(0, process.ExitCode);
+            Assert.Equal(0, exitCode);
             Assert.Contains("Options:", output);
             Assert.Contains("-tiff16   TIFF 16-bit format", output);
         }
@@ -28,8 +20,8 @@ namespace WELLEVIK.Tests
         [Fact]
         public void ParsesOptionsInAnyLetterCase()
         {
-            string a = TestImages.Pattern("a.jpg", 16, 16, 1);
-            string b = TestImages.Pattern("b.jpg", 16, 16, 1);
+            string a = TestFiles.Pattern("a.jpg", 16, 16, 1);
+            string b = TestFiles.Pattern("b.jpg", 16, 16, 1);
 
             CommandLine commandLine = new CommandLine(new[] { "-x2", "-DRAMATIC", "-tiff16", "-o", "out.tif", "-DA", "-dd", "-Pm", "-srgb", "-n3", "-ee", "editor", a, b });
 
@@ -49,7 +41,7 @@ namespace WELLEVIK.Tests
 
             Assert.Equal(CommandLine.Preset.Neural, commandLine.Parameters);
             Assert.True(commandLine.Tiff && !commandLine.Tiff16);
-            Assert.Equal(Path.Combine(TestImages.Folder, "a_HDR.tif"), commandLine.OutputFilePath);
+            Assert.Equal(Path.Combine(TestFiles.Folder, "a_HDR.tif"), commandLine.OutputFilePath);
 
             commandLine = new CommandLine(new[] { a });
 
@@ -57,7 +49,7 @@ namespace WELLEVIK.Tests
             Assert.Equal(1, commandLine.Resize);
             Assert.Equal(0, commandLine.NoiseReduction);
             Assert.Equal(CommandLine.Preset.Default, commandLine.Parameters);
-            Assert.Equal(Path.Combine(TestImages.Folder, "a_HDR.jpg"), commandLine.OutputFilePath);
+            Assert.Equal(Path.Combine(TestFiles.Folder, "a_HDR.jpg"), commandLine.OutputFilePath);
         }
 
         [Theory]
@@ -68,7 +60,7 @@ namespace WELLEVIK.Tests
         [InlineData("missing.jpg", "File not found: missing.jpg")]
         public void WrongArgumentsGiveAnError(string argument, string error)
         {
-            string a = TestImages.Pattern("error.jpg", 16, 16, 1);
+            string a = TestFiles.Pattern("error.jpg", 16, 16, 1);
 
             Assert.Equal(error, new CommandLine(new[] { a, argument }).Error);
         }

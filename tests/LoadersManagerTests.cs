@@ -16,8 +16,8 @@ namespace WELLEVIK.Tests
         [Fact]
         public void LoadsImagesAndSortsThemBrightestFirst()
         {
-            string dark = TestImages.Pattern("dark.png", 96, 64, 0.5f);
-            string bright = TestImages.Pattern("bright.jpg", 96, 64, 1);
+            string dark = TestFiles.Pattern("dark.png", 96, 64, 0.5f);
+            string bright = TestFiles.Pattern("bright.jpg", 96, 64, 1);
 
             using (LoadersManager manager = new LoadersManager(new[] { dark, bright }, ColorSpace.sRGB, 0))
             {
@@ -33,9 +33,22 @@ namespace WELLEVIK.Tests
         }
 
         [Fact]
+        public void ASingleRawFileGetsASecondLoaderWithRecovery()
+        {
+            using (LoadersManager raw = new LoadersManager(new[] { "photo.ARW" }, ColorSpace.sRGB, 0))
+            using (LoadersManager jpeg = new LoadersManager(new[] { "photo.jpg" }, ColorSpace.sRGB, 0))
+            {
+                Assert.Equal(2, raw.Count);
+                Assert.Equal("photo.ARW", raw.Loaders[1].Loader.FileName);
+                Assert.True(raw.Loaders[1].Loader.Recovery && !raw.Loaders[0].Loader.Recovery);
+                Assert.Equal(1, jpeg.Count);
+            }
+        }
+
+        [Fact]
         public void MissingFileFails()
         {
-            using (LoadersManager manager = new LoadersManager(new[] { TestImages.Folder + "/missing.jpg" }, ColorSpace.sRGB, 0))
+            using (LoadersManager manager = new LoadersManager(new[] { TestFiles.Folder + "/missing.jpg" }, ColorSpace.sRGB, 0))
             {
                 manager.LoadImages();
 
@@ -46,8 +59,8 @@ namespace WELLEVIK.Tests
         [Fact]
         public void AlignCropsToTheCommonFrameAndResizeHalves()
         {
-            string bright = TestImages.Pattern("align-bright.png", 128, 96, 1);
-            string dark = TestImages.Pattern("align-dark.png", 128, 96, 0.5f, 4, 2);
+            string bright = TestFiles.Pattern("align-bright.png", 128, 96, 1);
+            string dark = TestFiles.Pattern("align-dark.png", 128, 96, 0.5f, 4, 2);
 
             using (LoadersManager manager = new LoadersManager(new[] { dark, bright }, ColorSpace.sRGB, 0))
             {
@@ -80,8 +93,8 @@ namespace WELLEVIK.Tests
         public void DeghostingReplacesWhatMovedInTheDarkerFrame()
         {
             Rectangle ghost = new Rectangle(40, 24, 16, 16);
-            string bright = TestImages.Pattern("ghost-bright.png", 96, 64, 1);
-            string dark = TestImages.Pattern("ghost-dark.png", 96, 64, 0.5f, 0, 0, ghost);
+            string bright = TestFiles.Pattern("ghost-bright.png", 96, 64, 1);
+            string dark = TestFiles.Pattern("ghost-dark.png", 96, 64, 0.5f, 0, 0, ghost);
 
             using (LoadersManager manager = new LoadersManager(new[] { bright, dark }, ColorSpace.sRGB, 0))
             using (MapBuffer buffer = new MapBuffer(96, 64))
@@ -92,8 +105,8 @@ namespace WELLEVIK.Tests
 
                 Assert.Equal(OperationStatus.Normal, manager.Status);
                 manager.Loaders[1].CopyImageTo(buffer.FileName);
-                Assert.InRange(Pixel(buffer, 96, 48, 32), TestImages.Level(48 + 64, 32 + 64) / 255f / 2 - 0.03f, TestImages.Level(48 + 64, 32 + 64) / 255f / 2 + 0.03f);
-                Assert.InRange(Pixel(buffer, 96, 10, 10), TestImages.Level(10 + 64, 10 + 64) / 255f / 2 - 0.01f, TestImages.Level(10 + 64, 10 + 64) / 255f / 2 + 0.01f);
+                Assert.InRange(Pixel(buffer, 96, 48, 32), TestFiles.Level(48 + 64, 32 + 64) / 255f / 2 - 0.03f, TestFiles.Level(48 + 64, 32 + 64) / 255f / 2 + 0.03f);
+                Assert.InRange(Pixel(buffer, 96, 10, 10), TestFiles.Level(10 + 64, 10 + 64) / 255f / 2 - 0.01f, TestFiles.Level(10 + 64, 10 + 64) / 255f / 2 + 0.01f);
             }
         }
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -11,22 +10,15 @@ namespace WELLEVIK.Tests
     {
         private static string ExifTool(string arguments)
         {
-            Process process = new Process();
-            process.StartInfo.FileName = "exiftool";
-            process.StartInfo.Arguments = arguments;
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.Start();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output.Trim();
+            int exitCode;
+            return TestFiles.Run("exiftool", arguments, out exitCode);
         }
 
         [Fact]
         public void TheLoaderReadsTheMetadataAndProfileOfAnImage()
         {
-            string file = TestImages.Pattern("exif.jpg", 32, 24, 1);
-            string profile = Path.Combine(TestImages.Folder, "adobe.icc");
+            string file = TestFiles.Pattern("exif.jpg", 32, 24, 1);
+            string profile = Path.Combine(TestFiles.Folder, "adobe.icc");
             File.WriteAllBytes(profile, ICC.AdobeRGB.Data);
             ExifTool("-q -overwrite_original -Orientation#=6 \"-ICC_Profile<=" + profile + "\" \"" + file + "\"");
 
@@ -45,8 +37,8 @@ namespace WELLEVIK.Tests
         [InlineData("MM")]
         public void TagsChangeInEitherByteOrderAndWriteBack(string byteOrder)
         {
-            string file = TestImages.Pattern("order-" + byteOrder + ".jpg", 16, 16, 1);
-            string copy = TestImages.Pattern("copy-" + byteOrder + ".jpg", 16, 16, 1);
+            string file = TestFiles.Pattern("order-" + byteOrder + ".jpg", 16, 16, 1);
+            string copy = TestFiles.Pattern("copy-" + byteOrder + ".jpg", 16, 16, 1);
             ExifTool("-q -overwrite_original -ExifByteOrder=" + byteOrder + " -Orientation#=8 -ColorSpace#=65535 \"" + file + "\"");
 
             byte[] metadata = WELLEVIK.ExifTool.ReadMetadata(file);
@@ -67,7 +59,7 @@ namespace WELLEVIK.Tests
         [Fact]
         public void AnImageWithoutMetadataHasNoneAndOrientationOne()
         {
-            string file = TestImages.Pattern("plain.png", 16, 16, 1);
+            string file = TestFiles.Pattern("plain.png", 16, 16, 1);
 
             Assert.Null(WELLEVIK.ExifTool.ReadMetadata(file));
             Assert.Null(WELLEVIK.ExifTool.ReadICCProfile(file));
@@ -98,7 +90,7 @@ namespace WELLEVIK.Tests
         public void ExifToolReadsEachProfile(string name, string description, double x, double y, double z)
         {
             ICC profile = (ICC)typeof(ICC).GetField(name).GetValue(null);
-            string file = Path.Combine(TestImages.Folder, name + ".icc");
+            string file = Path.Combine(TestFiles.Folder, name + ".icc");
             File.WriteAllBytes(file, profile.Data);
 
             string[] tags = ExifTool("-s3 -ProfileDescription -ColorSpaceData -ProfileClass -RedMatrixColumn \"" + file + "\"").Split('\n');
