@@ -50,11 +50,14 @@ struct Exposure { int Width; int Height; float* Data; };
 static const int Layers = 9;
 
 // The data of a BufferHDR: the RGB values it shows, the values after UpdateParameters, the
-// mask layers, and where it samples the HDR from (the HDR's own full-size buffer samples 1:1).
+// mask layers, and where it samples the HDR from (the HDR's own full-size buffer samples 1:1),
+// with the area that the last sampling covered.
 struct View
 {
     std::vector<float> Source, Output, Mask;
     float X = 0, Y = 0, Scale = 1;
+    bool Sampled = false;
+    int Area[4] = { 0, 0, 0, 0 };
 };
 
 // The data of a StructHDR while it is merged.
@@ -702,12 +705,16 @@ API void UpdatePosition(StructHDR** hdr, int x, int y, int width, int height, fl
 {
     if (!*buffer || (*buffer)->Width != width || (*buffer)->Height != height) NewBufferHDR(buffer, width, height);
     View* v = ViewOf(*buffer);
-    v->X = (float)x;
-    v->Y = (float)y;
-    v->Scale = scale > 0 ? scale : 1;
-    int area[4];
-    Sample(*hdr, *buffer, true, 0, Layers - 1, area);
-    *rx = area[0]; *ry = area[1]; *rw = area[2]; *rh = area[3];
+    // An unmoved view keeps what it sampled: only its parameters are applied again.
+    if (positionChanged || scaleChanged || !v->Sampled)
+    {
+        v->X = (float)x;
+        v->Y = (float)y;
+        v->Scale = scale > 0 ? scale : 1;
+        Sample(*hdr, *buffer, true, 0, Layers - 1, v->Area);
+        v->Sampled = true;
+    }
+    *rx = v->Area[0]; *ry = v->Area[1]; *rw = v->Area[2]; *rh = v->Area[3];
 }
 
 static float Table(const float* table, int hue) { return table ? table[hue] : 0; }
