@@ -43,8 +43,18 @@ namespace WELLEVIK.Tests
             Assert.True(commandLine.Tiff && !commandLine.Tiff16);
             Assert.Equal(Path.Combine(TestFiles.Folder, "a_HDR.tif"), commandLine.OutputFilePath);
 
-            commandLine = new CommandLine(new[] { a });
+            string folder = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(TestFiles.Folder);
+            try
+            {
+                commandLine = new CommandLine(new[] { "a.jpg" });
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(folder);
+            }
 
+            Assert.Equal(new[] { a }, commandLine.Files);
             Assert.True(commandLine.Align && commandLine.Deghosting && !commandLine.Tiff);
             Assert.Equal(1, commandLine.Resize);
             Assert.Equal(0, commandLine.NoiseReduction);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
@@ -101,24 +102,27 @@ namespace WELLEVIK.Tests
             _HDR.SetMask(8, 10, 12, 10, 0, 0, 0, 4, 1, false, false);
             _HDR.UpdateMask(1);
 
-            using (Bitmap mask = new Bitmap(30, 20, PixelFormat.Format24bppRgb))
-            {
-                _HDR.UpdateBitmap(mask, 1, true);
-                Assert.Equal(Color.FromArgb(255, 255, 255), mask.GetPixel(10, 10));
-                Assert.Equal(Color.FromArgb(0, 0, 0), mask.GetPixel(25, 18));
-
-                _HDR.InvertMask(1);
-                _HDR.UpdateBitmap(mask, 1, true);
-                Assert.Equal(Color.FromArgb(0, 0, 0), mask.GetPixel(10, 10));
-                Assert.Equal(Color.FromArgb(255, 255, 255), mask.GetPixel(25, 18));
-            }
-
-            Parameters.Masks.Add(new Parameters() { WhiteBalanceG = 0, LightsWhiteBalanceG = 0 });
+            Parameters mask = Parameters.Neutral;
+            mask.WhiteBalanceG = mask.LightsWhiteBalanceG = 0;
+            mask.CurvePoints = new List<Point> { new Point(0, 0), new Point(255, 127) };
+            Parameters.Masks.Add(mask);
             Parameters.Source.MaskNumber = 1;
             using (Bitmap bitmap = Update(new Point(0, 0), 1, out area))
             {
-                AssertColor(Red, 0.5f + 10 / 400f, bitmap.GetPixel(10, 10));
-                AssertColor(new[] { Red[0], 0, Red[2] }, 0.5f + 18 / 400f, bitmap.GetPixel(25, 18));
+                AssertColor(new[] { Red[0] / 2, 0, Red[2] / 2 }, 0.5f + 10 / 400f, bitmap.GetPixel(10, 10));
+                AssertColor(Red, 0.5f + 18 / 400f, bitmap.GetPixel(25, 18));
+            }
+
+            using (Bitmap bitmap = new Bitmap(30, 20, PixelFormat.Format24bppRgb))
+            {
+                _HDR.UpdateBitmap(bitmap, 1, true);
+                Assert.Equal(Color.FromArgb(255, 255, 255), bitmap.GetPixel(10, 10));
+                Assert.Equal(Color.FromArgb(0, 0, 0), bitmap.GetPixel(25, 18));
+
+                _HDR.InvertMask(1);
+                _HDR.UpdateBitmap(bitmap, 1, true);
+                Assert.Equal(Color.FromArgb(0, 0, 0), bitmap.GetPixel(10, 10));
+                Assert.Equal(Color.FromArgb(255, 255, 255), bitmap.GetPixel(25, 18));
             }
         }
 

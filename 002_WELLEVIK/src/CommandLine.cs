@@ -76,10 +76,13 @@ namespace WELLEVIK
                 }
             }
 
-            foreach (string file in Files)
+            for (int i = 0; i < Files.Count; i++)
             {
-                if (Error == null && !File.Exists(file))
-                    Error = "File not found: " + file;
+                // The loader child runs in the program's folder, so it gets every file by its full path.
+                if (File.Exists(Files[i]))
+                    Files[i] = Path.GetFullPath(Files[i]);
+                else if (Error == null)
+                    Error = "File not found: " + Files[i];
             }
 
             if (OutputFilePath == null && Files.Count > 0)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace WELLEVIK
@@ -130,14 +131,58 @@ namespace WELLEVIK
         }
 
         /// <summary>
-        /// The values of mask n (from 1) for layer n; past the last mask, a set for no layer.
+        /// The tables of each mask layer, in memory that does not move: the callers hand them to
+        /// the engine without pinning them. Allocated on first use and kept while the process runs.
         /// </summary>
-        public static ImageParameters MaskImageParameters(int n)
+        private static readonly Dictionary<int, IntPtr> _MaskTables = new Dictionary<int, IntPtr>();
+
+        /// <summary>
+        /// The values and tables of mask n (from 1) for layer n; past the last mask, a set for no
+        /// layer.
+        /// </summary>
+        public static unsafe ImageParameters MaskImageParameters(int n)
         {
             if (n < 1 || n > Masks.Count) return new ImageParameters();
-            ImageParameters parameters = Masks[n - 1].ImageParameters;
+            Parameters mask = Masks[n - 1];
+            ImageParameters parameters = mask.ImageParameters;
             parameters.MaskNumber = n;
+
+            IntPtr tables;
+            if (!_MaskTables.TryGetValue(n, out tables))
+                _MaskTables[n] = tables = Marshal.AllocHGlobal((9 * 360 + 4 * 256) * sizeof(float));
+            float* table = (float*)tables;
+            parameters.BrightnessTable = HueTable(mask.BrightnessPoints, table);
+            parameters.MicrodetailsTable = HueTable(mask.MicrodetailsPoints, table + 360);
+            parameters.MicrocontrastTable = HueTable(mask.MicrocontrastPoints, table + 2 * 360);
+            parameters.SaturationTable = HueTable(mask.SaturationPoints, table + 3 * 360);
+            parameters.HueTable = HueTable(mask.HuePoints, table + 4 * 360);
+            parameters.LightsBrightnessTable = HueTable(mask.LightsBrightnessPoints, table + 5 * 360);
+            parameters.LightsMicrodetailsTable = HueTable(mask.LightsMicrodetailsPoints, table + 6 * 360);
+            parameters.LightsSaturationTable = HueTable(mask.LightsSaturationPoints, table + 7 * 360);
+            parameters.LightsHueTable = HueTable(mask.LightsHuePoints, table + 8 * 360);
+
+            int* curve = (int*)(table + 9 * 360);
+            parameters.CurveTable = CurveTable(mask.CurvePoints, curve);
+            parameters.CurveTableR = CurveTable(mask.CurvePointsR, curve + 256);
+            parameters.CurveTableG = CurveTable(mask.CurvePointsG, curve + 2 * 256);
+            parameters.CurveTableB = CurveTable(mask.CurvePointsB, curve + 3 * 256);
             return parameters;
+        }
+
+        private static unsafe float* HueTable(List<PointLCH> points, float* table)
+        {
+            float[] values = new float[360];
+            ResamplingService.Resample(points, values);
+            Marshal.Copy(values, 0, (IntPtr)table, values.Length);
+            return table;
+        }
+
+        private static unsafe int* CurveTable(List<Point> points, int* table)
+        {
+            int[] values = new int[256];
+            FillCurve(points, values);
+            Marshal.Copy(values, 0, (IntPtr)table, values.Length);
+            return table;
         }
 
         /// <summary>
