@@ -4,7 +4,10 @@
 // computed from its input by a plain method: box resizing, a median-bitmap translation search
 // for alignment, a weighted exposure merge with a global L/(1+L) tone curve, per-hue tables,
 // white balance, tone curves and painted mask layers. Threads counts are accepted and unused.
+// In panorama mode every frame is tone mapped around one fixed key, so the frames match when joined.
 // Radiance .hdr is read with stb_image (libstb-dev), OpenEXR with tinyexr (libtinyexr-dev).
+// Saving converts from the source to the destination profile with Little CMS 2 (liblcms2-dev)
+// when the two differ.
 
 #include <algorithm>
 #include <cmath>
@@ -20,6 +23,7 @@
 #include <sys/stat.h>
 #include <unistd.h>
 
+#include <lcms2.h>
 #include <stb_image.h>
 #include <tinyexr.h>
 
@@ -48,6 +52,8 @@ struct MapHeader { int Width; int Height; };
 struct Exposure { int Width; int Height; float* Data; };
 
 static const int Layers = 9;
+// The log-average luminance that panorama mode takes for every frame.
+static const float PanoramaKey = 0.18f;
 
 // The data of a BufferHDR: the RGB values it shows, the values after UpdateParameters, the
 // mask layers, and where it samples the HDR from (the HDR's own full-size buffer samples 1:1),
@@ -546,7 +552,8 @@ API void Step2(StructHDR** hdr, void* buffer)
         }
 }
 
-// Tone maps the merged radiance with L/(1+L) around its log-average into the full-size buffer.
+// Tone maps the merged radiance with L/(1+L) around its log-average, or in panorama mode around
+// a fixed key, into the full-size buffer.
 API void Step3(StructHDR** hdr)
 {
     Merge* m = MergeOf(*hdr);
@@ -560,7 +567,7 @@ API void Step3(StructHDR** hdr)
         for (int c = 0; c < 3; c++) v->Source[i * 3 + c] = m->Weight[i] > 0 ? m->Sum[i * 3 + c] / m->Weight[i] : 0;
         logSum += log(1e-6 + Lum(&v->Source[i * 3]));
     }
-    float key = n ? (float)exp(logSum / n) : 1;
+    float key = m->Panorama ? PanoramaKey : n ? (float)exp(logSum / n) : 1;
 
     int total = (int)((w + h) * (8.95f + 0.3f * h / std::max(w, 1)));
     for (int y = 0; y < h; y++)
@@ -1012,13 +1019,32 @@ static float Watermark(float v, const unsigned char* wm)
     return v + (1 - v) * ((wm[0] + wm[1]) / 510.f);
 }
 
+// The buffer's values in the destination profile: converted from the source profile when the
+// two profiles differ, and as they are when they are the same or cannot be read.
+static std::vector<float> Converted(const View* v)
+{
+    std::vector<float> values = v->Output;
+    if (g_SourceProfile.empty() || g_DestinationProfile.empty() || g_SourceProfile == g_DestinationProfile) return values;
+    cmsHPROFILE source = cmsOpenProfileFromMem(g_SourceProfile.data(), (cmsUInt32Number)g_SourceProfile.size());
+    cmsHPROFILE destination = cmsOpenProfileFromMem(g_DestinationProfile.data(), (cmsUInt32Number)g_DestinationProfile.size());
+    cmsHTRANSFORM transform = source && destination ? cmsCreateTransform(source, TYPE_RGB_FLT, destination, TYPE_RGB_FLT, INTENT_PERCEPTUAL, 0) : nullptr;
+    if (transform)
+    {
+        cmsDoTransform(transform, values.data(), values.data(), (cmsUInt32Number)(values.size() / 3));
+        cmsDeleteTransform(transform);
+    }
+    if (source) cmsCloseProfile(source);
+    if (destination) cmsCloseProfile(destination);
+    return values;
+}
+
 API void WriteBitmapW8(BufferHDR** buffer, unsigned char* bitmap, int stride, unsigned char* watermark, int watermarkStride, int)
 {
-    View* v = ViewOf(*buffer);
+    std::vector<float> values = Converted(ViewOf(*buffer));
     for (int y = 0; y < (*buffer)->Height; y++)
         for (int x = 0; x < (*buffer)->Width; x++)
         {
-            const float* p = &v->Output[((size_t)y * (*buffer)->Width + x) * 3];
+            const float* p = &values[((size_t)y * (*buffer)->Width + x) * 3];
             const unsigned char* wm = watermark + (size_t)y * watermarkStride + x * 3;
             unsigned char* d = bitmap + (size_t)y * stride + x * 3;
             for (int c = 0; c < 3; c++) d[c] = Byte(Watermark(p[2 - c], wm));
@@ -1035,11 +1061,11 @@ API void CreateTiffImage(TiffImage* tiff, int width, int height)
 // 48-bit rows (red, green, blue) of the buffer, with the watermark.
 API void GetTiffFrameW1(BufferHDR* buffer, TiffImage* tiff, unsigned char* watermark, int watermarkStride)
 {
-    View* v = ViewOf(buffer);
+    std::vector<float> values = Converted(ViewOf(buffer));
     for (int y = 0; y < std::min(buffer->Height, tiff->Height); y++)
         for (int x = 0; x < std::min(buffer->Width, tiff->Width); x++)
             for (int c = 0; c < 3; c++)
-                tiff->Frame[((size_t)y * tiff->Width + x) * 3 + c] = (unsigned short)(Watermark(v->Output[((size_t)y * buffer->Width + x) * 3 + c],
+                tiff->Frame[((size_t)y * tiff->Width + x) * 3 + c] = (unsigned short)(Watermark(values[((size_t)y * buffer->Width + x) * 3 + c],
                     watermark + (size_t)y * watermarkStride + x * 3) * 65535 + 0.5f);
 }
 
@@ -1049,8 +1075,13 @@ API void DeleteTiffImage(TiffImage* tiff)
     tiff->Frame = nullptr;
 }
 
-// The profiles are kept; the stand-in does not convert colours.
-API void SetColorProfile(const unsigned char* profile, int size) { g_SourceProfile.assign(profile, profile + size); }
+// A new source profile drops the destination of an earlier save: nothing is converted until
+// SetDestinationProfile names one.
+API void SetColorProfile(const unsigned char* profile, int size)
+{
+    g_SourceProfile.assign(profile, profile + size);
+    g_DestinationProfile.clear();
+}
 
 API void SetDestinationProfile(const unsigned char* source, int sourceSize, const unsigned char* destination, int destinationSize)
 {
