@@ -1019,28 +1019,29 @@ static float Watermark(float v, const unsigned char* wm)
     return v + (1 - v) * ((wm[0] + wm[1]) / 510.f);
 }
 
-// The buffer's values in the destination profile: converted from the source profile when the
-// two profiles differ, and as they are when they are the same or cannot be read.
-static std::vector<float> Converted(const View* v)
+// The buffer's values in the destination profile: when the two profiles differ, converted from
+// the source profile into `converted`; else, or when a profile cannot be read, the buffer's own.
+static const float* Converted(const View* v, std::vector<float>& converted)
 {
-    std::vector<float> values = v->Output;
-    if (g_SourceProfile.empty() || g_DestinationProfile.empty() || g_SourceProfile == g_DestinationProfile) return values;
+    if (g_SourceProfile.empty() || g_DestinationProfile.empty() || g_SourceProfile == g_DestinationProfile) return v->Output.data();
+    converted = v->Output;
     cmsHPROFILE source = cmsOpenProfileFromMem(g_SourceProfile.data(), (cmsUInt32Number)g_SourceProfile.size());
     cmsHPROFILE destination = cmsOpenProfileFromMem(g_DestinationProfile.data(), (cmsUInt32Number)g_DestinationProfile.size());
     cmsHTRANSFORM transform = source && destination ? cmsCreateTransform(source, TYPE_RGB_FLT, destination, TYPE_RGB_FLT, INTENT_PERCEPTUAL, 0) : nullptr;
     if (transform)
     {
-        cmsDoTransform(transform, values.data(), values.data(), (cmsUInt32Number)(values.size() / 3));
+        cmsDoTransform(transform, converted.data(), converted.data(), (cmsUInt32Number)(converted.size() / 3));
         cmsDeleteTransform(transform);
     }
     if (source) cmsCloseProfile(source);
     if (destination) cmsCloseProfile(destination);
-    return values;
+    return converted.data();
 }
 
 API void WriteBitmapW8(BufferHDR** buffer, unsigned char* bitmap, int stride, unsigned char* watermark, int watermarkStride, int)
 {
-    std::vector<float> values = Converted(ViewOf(*buffer));
+    std::vector<float> converted;
+    const float* values = Converted(ViewOf(*buffer), converted);
     for (int y = 0; y < (*buffer)->Height; y++)
         for (int x = 0; x < (*buffer)->Width; x++)
         {
@@ -1061,7 +1062,8 @@ API void CreateTiffImage(TiffImage* tiff, int width, int height)
 // 48-bit rows (red, green, blue) of the buffer, with the watermark.
 API void GetTiffFrameW1(BufferHDR* buffer, TiffImage* tiff, unsigned char* watermark, int watermarkStride)
 {
-    std::vector<float> values = Converted(ViewOf(buffer));
+    std::vector<float> converted;
+    const float* values = Converted(ViewOf(buffer), converted);
     for (int y = 0; y < std::min(buffer->Height, tiff->Height); y++)
         for (int x = 0; x < std::min(buffer->Width, tiff->Width); x++)
             for (int c = 0; c < 3; c++)
