@@ -34,6 +34,13 @@ namespace WELLEVIK.Tests
             int peak = System.Array.IndexOf(table, table.Max());
             Assert.InRange(peak, 85, 95);
             Assert.InRange(table[270], -1, 1);
+
+            // With a last point past 359 there is no zero point at hue 0 for the first point's foot below 0 to replace.
+            ResamplingService.Resample(new List<PointLCH> { new PointLCH(10, 50, 30), new PointLCH(360, 20, 10) }, table);
+
+            Assert.InRange(System.Array.IndexOf(table, table.Max()), 5, 15);
+            Assert.InRange(table[359], 15, 21);
+            Assert.InRange(table[180], -1, 1);
         }
 
         [Fact]

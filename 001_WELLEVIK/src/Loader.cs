@@ -180,7 +180,7 @@ namespace WELLEVIK
         private ImageType _GetImageType()
         {
             var file = new FileInfo(this.FileName);
-            string ext = file.Extension.ToLower();
+            string ext = file.Extension.ToLowerInvariant();
             if(ext == ".tif" || ext == ".tiff" )
                 return ImageType.TIFF;
             if (ext == ".jpg" || ext == ".jpeg" || ext == ".jpe" || ext == ".jfif")
@@ -201,81 +201,87 @@ namespace WELLEVIK
             int PixelSize = frame.PixelHeight * stride;
             IntPtr Buffer = Marshal.AllocHGlobal(PixelSize);
 
-            int lines = Math.Max(67108864 / stride, 1);
-            int cycles = frame.PixelHeight / lines;
-            for (int i = 0; i < cycles; i++)
+            try
             {
-                frame.CopyPixels(new Int32Rect(0, i * lines, frame.PixelWidth, lines), new IntPtr(Buffer.ToInt64() + stride * lines * i), PixelSize, stride);
-            }
-            if(cycles * lines < frame.PixelHeight)
-            {
-                int l = frame.PixelHeight - cycles * lines;
-                 frame.CopyPixels(new Int32Rect(0, cycles * lines, frame.PixelWidth, l), new IntPtr(Buffer.ToInt64() + stride * lines * cycles), PixelSize, stride);
-            }
+                int lines = Math.Max(67108864 / stride, 1);
+                int cycles = frame.PixelHeight / lines;
+                for (int i = 0; i < cycles; i++)
+                {
+                    frame.CopyPixels(new Int32Rect(0, i * lines, frame.PixelWidth, lines), new IntPtr(Buffer.ToInt64() + stride * lines * i), PixelSize, stride);
+                }
+                if(cycles * lines < frame.PixelHeight)
+                {
+                    int l = frame.PixelHeight - cycles * lines;
+                     frame.CopyPixels(new Int32Rect(0, cycles * lines, frame.PixelWidth, l), new IntPtr(Buffer.ToInt64() + stride * lines * cycles), PixelSize, stride);
+                }
 
-            fixed(UnsafeImage* img = &_Image)
-            {
-                if (frame.Format == PixelFormats.Bgr24) 
+                fixed(UnsafeImage* img = &_Image)
                 {
-                    HDREngine.LoaderCreateImageBgr24(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                    if(ImageData.LoadImageType == ImageType.TIFF)
-                       ImageData.LoadImageType = ImageType.TIFF8;
-                }
-                else if (frame.Format == PixelFormats.Bgr32 || frame.Format == PixelFormats.Bgra32)
-                {
-                    HDREngine.LoaderCreateImageBgr32(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                    if(ImageData.LoadImageType == ImageType.TIFF)
-                         ImageData.LoadImageType = ImageType.TIFF8;
-                }
-                else if (frame.Format == PixelFormats.Rgb24)
-                {
-                    HDREngine.LoaderCreateImageRgb24(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                    if(ImageData.LoadImageType == ImageType.TIFF)
-                        ImageData.LoadImageType = ImageType.TIFF8;
-                }
-                else if (frame.Format == PixelFormats.Rgb48)
-                {
-                    HDREngine.LoaderCreateImageRgb48(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                    if(ImageData.LoadImageType == ImageType.TIFF)
-                        ImageData.LoadImageType = ImageType.TIFF16;
-                }
-                else if (frame.Format == PixelFormats.Rgba64)
-                {
-                    HDREngine.LoaderCreateImageRgb64(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                    if(ImageData.LoadImageType == ImageType.TIFF)
-                        ImageData.LoadImageType = ImageType.TIFF16;
-                }
-                else if (frame.Format == PixelFormats.Rgb128Float || frame.Format == PixelFormats.Rgba128Float)
-                {
-                    HDREngine.LoaderCreateImageRgb128(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                }
-                else if (frame.Format == PixelFormats.Gray8)
-                {
-                    HDREngine.LoaderCreateImageGray8(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                    if(ImageData.LoadImageType == ImageType.TIFF)
-                        ImageData.LoadImageType = ImageType.TIFF8;
-                }
-                else if (frame.Format == PixelFormats.Gray16)
-                {
-                    HDREngine.LoaderCreateImageGray16(Buffer, frame.PixelWidth, frame.PixelHeight, img);
-                    if(ImageData.LoadImageType == ImageType.TIFF)
-                        ImageData.LoadImageType = ImageType.TIFF16;
-                }
-                if (frame.Format == PixelFormats.Rgb128Float || frame.Format ==PixelFormats.Rgba128Float)
-                    ImageData.ImageType = ImageType.HDR;
-                else
-                    ImageData.ImageType = ImageType.TIFF;
+                    if (frame.Format == PixelFormats.Bgr24) 
+                    {
+                        HDREngine.LoaderCreateImageBgr24(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                        if(ImageData.LoadImageType == ImageType.TIFF)
+                           ImageData.LoadImageType = ImageType.TIFF8;
+                    }
+                    else if (frame.Format == PixelFormats.Bgr32 || frame.Format == PixelFormats.Bgra32)
+                    {
+                        HDREngine.LoaderCreateImageBgr32(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                        if(ImageData.LoadImageType == ImageType.TIFF)
+                             ImageData.LoadImageType = ImageType.TIFF8;
+                    }
+                    else if (frame.Format == PixelFormats.Rgb24)
+                    {
+                        HDREngine.LoaderCreateImageRgb24(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                        if(ImageData.LoadImageType == ImageType.TIFF)
+                            ImageData.LoadImageType = ImageType.TIFF8;
+                    }
+                    else if (frame.Format == PixelFormats.Rgb48)
+                    {
+                        HDREngine.LoaderCreateImageRgb48(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                        if(ImageData.LoadImageType == ImageType.TIFF)
+                            ImageData.LoadImageType = ImageType.TIFF16;
+                    }
+                    else if (frame.Format == PixelFormats.Rgba64)
+                    {
+                        HDREngine.LoaderCreateImageRgb64(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                        if(ImageData.LoadImageType == ImageType.TIFF)
+                            ImageData.LoadImageType = ImageType.TIFF16;
+                    }
+                    else if (frame.Format == PixelFormats.Rgb128Float || frame.Format == PixelFormats.Rgba128Float)
+                    {
+                        HDREngine.LoaderCreateImageRgb128(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                    }
+                    else if (frame.Format == PixelFormats.Gray8)
+                    {
+                        HDREngine.LoaderCreateImageGray8(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                        if(ImageData.LoadImageType == ImageType.TIFF)
+                            ImageData.LoadImageType = ImageType.TIFF8;
+                    }
+                    else if (frame.Format == PixelFormats.Gray16)
+                    {
+                        HDREngine.LoaderCreateImageGray16(Buffer, frame.PixelWidth, frame.PixelHeight, img);
+                        if(ImageData.LoadImageType == ImageType.TIFF)
+                            ImageData.LoadImageType = ImageType.TIFF16;
+                    }
+                    if (frame.Format == PixelFormats.Rgb128Float || frame.Format ==PixelFormats.Rgba128Float)
+                        ImageData.ImageType = ImageType.HDR;
+                    else
+                        ImageData.ImageType = ImageType.TIFF;
 
-                ImageData.Width = _Image.Width;
-                ImageData.Height= _Image.Height;
-                ImageData.ImagesCount = 1;
-                ImageData.Average[0] = _Image.Average1;
-                ImageData.Average[1] = 0;
-                ImageData.ColorProfile = ICCProfile(bd);
+                    ImageData.Width = _Image.Width;
+                    ImageData.Height= _Image.Height;
+                    ImageData.ImagesCount = 1;
+                    ImageData.Average[0] = _Image.Average1;
+                    ImageData.Average[1] = 0;
+                    ImageData.ColorProfile = ICCProfile(bd);
+                }
+                ImageData.ColorProfileData = ExifTool.ReadICCProfile(this.FileName);
+                ImageData.Metadata = ExifTool.ReadMetadata(this.FileName);
             }
-            ImageData.ColorProfileData = ExifTool.ReadICCProfile(this.FileName);
-            ImageData.Metadata = ExifTool.ReadMetadata(this.FileName);
-            Marshal.FreeHGlobal(Buffer);
+            finally
+            {
+                Marshal.FreeHGlobal(Buffer);
+            }
         }
 
         private void _LoadJPEGImage()
@@ -384,6 +390,7 @@ namespace WELLEVIK
                 p.StartInfo.WorkingDirectory = Program.Path;
 
                 p.Start();
+                p.BeginErrorReadLine();
 
                 p.PriorityClass = ProcessPriorityClass.BelowNormal;
                 var bd  = new TiffBitmapDecoder(p.StandardOutput.BaseStream ,
@@ -453,6 +460,8 @@ namespace WELLEVIK
         {
             try
             {
+                RAWType = RAWType.Error;
+                _Buffer1 = _Buffer2 = IntPtr.Zero;
                 Thread th1 = new Thread(()=>
                 {
                     _GetExposureFromRawFile(false);

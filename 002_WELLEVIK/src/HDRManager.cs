@@ -85,7 +85,7 @@ namespace WELLEVIK
 
             // A single file with the .brivavik extension, in any letter case, is treated as a saved
             // project. GenerateHDR then loads it instead of merging.
-            if (this._Files.Count == 1 && new FileInfo(this._Files[0]).Extension.ToLower() == ".brivavik")
+            if (this._Files.Count == 1 && new FileInfo(this._Files[0]).Extension.ToLowerInvariant() == ".brivavik")
             {
                 this.ImageType = this.LoadImageType = ImageType.hdr_brivavik;
             }

@@ -34,6 +34,7 @@ namespace WELLEVIK {
                 } catch {
                 }
 
+                _Process.Dispose();
                 _Process = null;
             }
         }

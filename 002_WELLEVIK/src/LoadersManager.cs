@@ -250,7 +250,7 @@ namespace WELLEVIK
 					list[i].Coordinates = new Coordinates() { Left = left, Right = right, Top = top, Bottom = bottom, X1 = c.X1, X2 = c.X2, X3 = c.X3, X4 = c.X4, Y1 = c.Y1, Y2 = c.Y2, Y3 = c.Y3, Y4 = c.Y4 };
 				}
 					
-				ThreadsAction(lp => { if (lp.SelectedImage == SelectedImage.Lightness) { lp.Loader.RotateImage(); NStatus->Counter++; } } );
+				ThreadsAction(lp => { if (lp.SelectedImage == SelectedImage.Lightness) { lp.Loader.RotateImage(); Interlocked.Increment(ref NStatus->Counter); } } );
 				
 				
 				}
@@ -279,6 +279,7 @@ namespace WELLEVIK
 			buffer2 = new MapBuffer(Width, Height);
 			
 			_Loaders[0].CopyImageTo(buffer.FileName);
+			if (_Loaders[0].Loader.Status == OperationStatus.Error) { Status = OperationStatus.Error; return; }
 			
 			// Each image is deghosted against the one before it, which has already been processed.
 			// The result is written back before the buffers swap.
@@ -292,6 +293,7 @@ namespace WELLEVIK
 				HDREngine.Deghosting(buffers[n].Pointer, buffers[1 - n].Pointer, negation, Environment.ProcessorCount);
 				
 				_Loaders[i].CopyImageFrom(buffers[1 - n].FileName);
+				if (_Loaders[i].Loader.Status == OperationStatus.Error) { Status = OperationStatus.Error; return; }
 				
 				n = 1 - n;
 			}
@@ -362,7 +364,7 @@ namespace WELLEVIK
 					{
 						return _Manager._Loaders[position];
 					}
-					catch (IndexOutOfRangeException)
+					catch (ArgumentOutOfRangeException)
 					{
 						throw new InvalidOperationException();
 					}

@@ -147,7 +147,7 @@ namespace WELLEVIK
                 radius = radius * 180 / 101;
 
                 int x1 = points[i].X - radius;
-                if (i == 0 && x1 < 0)
+                if (i == 0 && x1 < 0 && j > 0)
                     j--;
                 int x2 = points[i].X;
                 int x3 = points[i].X + radius;
