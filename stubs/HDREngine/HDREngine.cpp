@@ -1,5 +1,5 @@
 // STAND-IN for HDREngine, the product's own native engine, which is not in this repository.
-// It is not the engine: it gives every entry point that 002_WELLEVIK/src/HDREngine.cs declares,
+// It is not the engine: it gives every entry point that BRIVAVIK-HDR/src/HDREngine.cs declares,
 // with the same struct layouts, so that BRIVAVIK-HDR and BRIVAVIK-Loader run. Each answer is
 // computed from its input by a plain method: box resizing, a median-bitmap translation search
 // for alignment, a weighted exposure merge with a global L/(1+L) tone curve, per-hue tables,
