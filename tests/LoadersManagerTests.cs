@@ -23,7 +23,7 @@ namespace WELLEVIK.Tests
             {
                 manager.LoadImages();
 
-                Assert.Equal(OperationStatus.Normal, manager.Status);
+                Assert.Equal(OperationStatus.Success, manager.Status);
                 Assert.Equal(2, manager.Count);
                 Assert.Equal(new Size(96, 64), new Size(manager.Width, manager.Height));
                 Assert.True(manager.CheckSize());
@@ -52,7 +52,7 @@ namespace WELLEVIK.Tests
             {
                 manager.LoadImages();
 
-                Assert.Equal(OperationStatus.Fail, manager.Status);
+                Assert.Equal(OperationStatus.Error, manager.Status);
             }
         }
 
@@ -68,7 +68,7 @@ namespace WELLEVIK.Tests
                 manager.Sort();
                 manager.Align();
 
-                Assert.Equal(OperationStatus.Normal, manager.Status);
+                Assert.Equal(OperationStatus.Success, manager.Status);
                 Assert.Equal(new Size(124, 94), new Size(manager.Width, manager.Height));
                 Assert.True(manager.CheckSize());
                 Assert.Equal(4, manager.Loaders[1].Loader.Coordinates.X1);
@@ -103,7 +103,7 @@ namespace WELLEVIK.Tests
                 manager.Sort();
                 manager.Deghosting(false);
 
-                Assert.Equal(OperationStatus.Normal, manager.Status);
+                Assert.Equal(OperationStatus.Success, manager.Status);
                 manager.Loaders[1].CopyImageTo(buffer.FileName);
                 Assert.InRange(Pixel(buffer, 96, 48, 32), TestFiles.Level(48 + 64, 32 + 64) / 255f / 2 - 0.03f, TestFiles.Level(48 + 64, 32 + 64) / 255f / 2 + 0.03f);
                 Assert.InRange(Pixel(buffer, 96, 10, 10), TestFiles.Level(10 + 64, 10 + 64) / 255f / 2 - 0.01f, TestFiles.Level(10 + 64, 10 + 64) / 255f / 2 + 0.01f);

@@ -26,7 +26,7 @@ namespace WELLEVIK.Tests
             {
                 manager.LoadImages();
 
-                Assert.Equal(OperationStatus.Normal, manager.Status);
+                Assert.Equal(OperationStatus.Success, manager.Status);
                 Assert.Equal(6, WELLEVIK.ExifTool.GetOrientation(manager.Metadata));
                 Assert.Equal(ICC.AdobeRGB.Data, manager.ColorProfileData);
             }

@@ -403,7 +403,7 @@ namespace WELLEVIK
                 loader.CopyImageTo(this._Buffer.FileName);
 
                 // Checked after the copy, so a failed frame never reaches the engine step.
-                if (loader.Loader.Status == OperationStatus.Fail)
+                if (loader.Loader.Status == OperationStatus.Error)
                 {
                     (*this.Status).Abort = 5;
                     break;
@@ -428,7 +428,7 @@ namespace WELLEVIK
                     progress.Init(Language.Current.LoadingImagesLabel + "...", (Types.IsRaw(this._Files[0])) ? lmanager.Count + 1 : lmanager.Count);
                     lmanager.LoadImages();
 
-                    if (lmanager.Status == OperationStatus.Fail)
+                    if (lmanager.Status == OperationStatus.Error)
                     {
                         (*this.Status).Abort = 3;
                         return;
@@ -438,7 +438,7 @@ namespace WELLEVIK
                     if (this._Resize > 1)
                     {
                         lmanager.Resize(this._Resize);
-                        if (lmanager.Status == OperationStatus.Fail)
+                        if (lmanager.Status == OperationStatus.Error)
                         {
                             (*this.Status).Abort = 5;
                             return;
@@ -454,7 +454,7 @@ namespace WELLEVIK
                     this.ImageType = lmanager.ImageType;
                     this.LoadImageType = lmanager.LoadImageType;
 
-                    if (this.ImageType == ImageType.raw_rgb)
+                    if (this.ImageType == ImageType.RAW)
                     {
                         // Only these three RAW colour spaces set a profile. Any other value leaves
                         // ColorProfileData as it was.
@@ -464,11 +464,11 @@ namespace WELLEVIK
                                 this.ColorProfileData = ICC.sRGB.Data;
                                 break;
 
-                            case ColorSpace.AdobeRGB_1998:
+                            case ColorSpace.AdobeRGB:
                                 this.ColorProfileData = ICC.AdobeRGB.Data;
                                 break;
 
-                            case ColorSpace.ProPhoto_RGB:
+                            case ColorSpace.ProPhotoRGB:
                                 this.ColorProfileData = ICC.ProPhoto.Data;
                                 break;
                         }
@@ -511,7 +511,7 @@ namespace WELLEVIK
 
                         foreach (LoaderPair loader in lmanager)
                         {
-                            if (loader.SelectedImage == SelectedImage.No)
+                            if (loader.SelectedImage == SelectedImage.Lightness)
                                 count ++;
                         }
 
@@ -519,14 +519,14 @@ namespace WELLEVIK
                         // 2000 gives floor(log2(2000.1)) - 5 = 10 - 5 = 5.
                         int levels = (int) (Math.Log(0.1f + Math.Min(lmanager.Width, lmanager.Height)) / Math.Log(2)) - 5;
 
-                        // Each frame marked SelectedImage.No except one gets levels + 4 ticks,
-                        // plus one more. For example, three such frames with 5 levels give 2 * 9 +
-                        // 1 = 19.
+                        // Each frame marked SelectedImage.Lightness except one gets levels + 4
+                        // ticks, plus one more. For example, three such frames with 5 levels give
+                        // 2 * 9 + 1 = 19.
                         progress.Init(Language.Current.AligningImagesLabel + "...", (count - 1) * (levels + 4) + 1);
                         lmanager.Sort();
                         lmanager.Align();
 
-                        if (lmanager.Status == OperationStatus.Fail)
+                        if (lmanager.Status == OperationStatus.Error)
                         {
                             (*this.Status).Abort = 5;
                         }
@@ -567,7 +567,7 @@ namespace WELLEVIK
                             lmanager.Sort();
                             lmanager.Deghosting(false);
 
-                            if (lmanager.Status == OperationStatus.Fail)
+                            if (lmanager.Status == OperationStatus.Error)
                             {
                                 (*this.Status).Abort = 5;
                             }
@@ -595,8 +595,8 @@ namespace WELLEVIK
                             lmanager.Width, lmanager.Height,
                             this.Left, this.Right, this.Top, this.Bottom,
                             lmanager.ImageType == ImageType.dng,
-                            lmanager.ImageType == ImageType.raw_rgb,
-                            lmanager.Count == 1 || (lmanager.Count == 2 && lmanager.ImageType == ImageType.raw_rgb),
+                            lmanager.ImageType == ImageType.RAW,
+                            lmanager.Count == 1 || (lmanager.Count == 2 && lmanager.ImageType == ImageType.RAW),
                             this._Panorama,
                             p,
                             Environment.ProcessorCount);
@@ -998,7 +998,7 @@ namespace WELLEVIK
 
                 // Output is converted to sRGB when asked, when RAW input was decoded as sRGB, or
                 // when _sRGB is set. The EXIF ColorSpace tag is then set to 1, which means sRGB.
-                if (convertProfile || (this.ImageType == ImageType.raw_rgb && this.RAWColorSpace == ColorSpace.sRGB) || this._sRGB)
+                if (convertProfile || (this.ImageType == ImageType.RAW && this.RAWColorSpace == ColorSpace.sRGB) || this._sRGB)
                 {
                     if (this.Metadata != null)
                         ExifTool.SetColorSpace(ref this.Metadata, 1);
@@ -1095,7 +1095,7 @@ namespace WELLEVIK
             {
                 byte[] dstProfile;
 
-                if (convertProfile || (this.ImageType == ImageType.raw_rgb && this.RAWColorSpace == ColorSpace.sRGB) || this._sRGB)
+                if (convertProfile || (this.ImageType == ImageType.RAW && this.RAWColorSpace == ColorSpace.sRGB) || this._sRGB)
                 {
                     if (this.Metadata != null)
                         ExifTool.SetColorSpace(ref this.Metadata, 1);
@@ -1183,7 +1183,7 @@ namespace WELLEVIK
 
                 try
                 {
-                    if (convertProfile || (this.ImageType == ImageType.raw_rgb && this.RAWColorSpace == ColorSpace.sRGB) || this._sRGB)
+                    if (convertProfile || (this.ImageType == ImageType.RAW && this.RAWColorSpace == ColorSpace.sRGB) || this._sRGB)
                     {
                         if (this.Metadata != null)
                             ExifTool.SetColorSpace(ref this.Metadata, 1);

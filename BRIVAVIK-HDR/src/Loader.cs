@@ -21,7 +21,7 @@ namespace WELLEVIK {
         public Loader(string fileName, ColorSpace rawColorSpace, bool recovery, int noiseReduction) {
             FileName = fileName;
             ImageData = new ImageData() { ImageType = ImageType.Error};
-            Status = OperationStatus.Arrived;
+            Status = OperationStatus.Success;
             RAWColorSpace = rawColorSpace;
             Recovery = recovery;
             NoiseReduction = noiseReduction;
@@ -52,7 +52,7 @@ namespace WELLEVIK {
         }
 
         private T Receive<T>() where T : new() {
-            if (Status == OperationStatus.Arrived) {
+            if (Status == OperationStatus.Success) {
                 try {
                     return (T)_Formatter.Deserialize(_Process.StandardOutput.BaseStream);
                 } catch {
@@ -80,7 +80,7 @@ namespace WELLEVIK {
                 _Process.PriorityClass = ProcessPriorityClass.BelowNormal;
 
                 Send<CommandData>(new CommandData() { Command = LoaderCommand.LoadImage, RAWColorSpace = RAWColorSpace, NoiseReduction = NoiseReduction });
-                if (Status == OperationStatus.Arrived) {
+                if (Status == OperationStatus.Success) {
                     ImageData = Receive<ImageData>();
                 }
             } catch {
@@ -91,14 +91,14 @@ namespace WELLEVIK {
 
         public void ResizeImage(int scale) {
             Send<CommandData>(new CommandData() { Command = LoaderCommand.ResizeImage, Scale = scale });
-            if (Status == OperationStatus.Arrived) {
+            if (Status == OperationStatus.Success) {
                 ImageData = Receive<ImageData>();
             }
         }
 
         public void RotateImage() {
             Send<CommandData>(new CommandData() { Command = LoaderCommand.RotateImage, Coordinates = Coordinates});
-            if (Status == OperationStatus.Arrived) {
+            if (Status == OperationStatus.Success) {
                 ImageData = Receive<ImageData>();
             }
         }

@@ -22,7 +22,7 @@ namespace WELLEVIK
 		
 		public unsafe LoadersManager(IEnumerable<string> files, ColorSpace rawColorSpace, int noiseReduction, IProgress progress)
 		{
-			Status = OperationStatus.Normal;
+			Status = OperationStatus.Success;
 			_Progress = progress;
 			
 			_RawColorSpace = rawColorSpace;
@@ -135,7 +135,7 @@ namespace WELLEVIK
 			              	
 			              });
 			              
-			              if (Status == OperationStatus.Normal)
+			              if (Status == OperationStatus.Success)
 			              {
 			              	List<LoaderPair> list = new List<LoaderPair>();
 			              	foreach (LoaderPair pair in _Loaders)

@@ -55,7 +55,7 @@ namespace WELLEVIK
         public static void GenerateHDR(string[] files, bool align, int resize, bool deghosting, int noiseReduction, bool panorama)
         {
             var progressBox = new ProgressBox();
-            _HDR = new HDRManager(files, resize, align, deghosting, panorama, ColorSpace.Adobe1998, noiseReduction, null);
+            _HDR = new HDRManager(files, resize, align, deghosting, panorama, ColorSpace.AdobeRGB, noiseReduction, null);
             if (!_HDR.GenerateHDR(progressBox))
             {
                 _HDR.Dispose();

@@ -27,7 +27,7 @@ namespace WELLEVIK
 
         public Slave()
         {
-            Status = OperationStatus.OK;
+            Status = OperationStatus.Success;
         }
 
         private void Send<T>(T data)
@@ -41,7 +41,7 @@ namespace WELLEVIK
 
         private T Receive<T>() where T : new()
         {
-            if (Status == OperationStatus.OK)
+            if (Status == OperationStatus.Success)
             {
                 try
                 {
@@ -88,26 +88,26 @@ namespace WELLEVIK
                         case LoaderCommand.Save:
                             if (Save(commandData.FileName, commandData.ImageType, commandData.Quality, commandData.ConvertProfile, Parameters.FromArray(commandData.Parameters)))
                             {
-                                Send(new SaveStatus() { Status = OperationStatus.OK });
+                                Send(new SaveStatus() { Status = OperationStatus.Success });
                             }
                             else
                             {
-                                Send(new SaveStatus() { Status = OperationStatus.Failed, Message = _Message });
+                                Send(new SaveStatus() { Status = OperationStatus.Error, Message = _Message });
                             }
                             break;
                         case LoaderCommand.Exit:
-                            Send(OperationStatus.Failed);
+                            Send(OperationStatus.Error);
                             break;
                         case LoaderCommand.Close:
                             return;
                         default:
-                            Send(OperationStatus.Failed);
+                            Send(OperationStatus.Error);
                             break;
                     }
                 }
                 catch
                 {
-                    Send(OperationStatus.Failed);
+                    Send(OperationStatus.Error);
                 }
             }
         }
@@ -152,7 +152,7 @@ namespace WELLEVIK
                             }
                             catch
                             {
-                                _StatusData.Status = OperationStatus.Failed;
+                                _StatusData.Status = OperationStatus.Error;
                             }
                         }
                 ));
@@ -172,7 +172,7 @@ namespace WELLEVIK
             Status = _StatusData.Status;
             _StatusData.Completed = true;
 
-            if (Status == OperationStatus.OK)
+            if (Status == OperationStatus.Success)
             {
                 _StatusData.Width = _HDR.Size.Width;
                 _StatusData.Height = _HDR.Size.Height;
@@ -190,7 +190,7 @@ namespace WELLEVIK
         {
             FileName = "1" + Guid.NewGuid().ToString();
 
-            if (Status == OperationStatus.OK)
+            if (Status == OperationStatus.Success)
             {
                 if (_HDR != null)
                 {
@@ -202,19 +202,19 @@ namespace WELLEVIK
                     }
                     catch
                     {
-                        Status = OperationStatus.Failed;
+                        Status = OperationStatus.Error;
                     }
                 }
                 else
                 {
-                    Status = OperationStatus.Failed;
+                    Status = OperationStatus.Error;
                 }
             }
         }
 
         public void Rotate(Rotate rotate)
         {
-            if (Status == OperationStatus.OK)
+            if (Status == OperationStatus.Success)
             {
                 if (_HDR != null)
                 {
@@ -239,19 +239,19 @@ namespace WELLEVIK
                     }
                     catch
                     {
-                        Status = OperationStatus.Failed;
+                        Status = OperationStatus.Error;
                     }
                 }
                 else
                 {
-                    Status = OperationStatus.Failed;
+                    Status = OperationStatus.Error;
                 }
             }
         }
 
         public bool Save(string fileName, ImageType imageType, int quality, bool convertProfile, Parameters parameters)
         {
-            if (Status == OperationStatus.Failed)
+            if (Status == OperationStatus.Error)
             {
                 return false;
             }

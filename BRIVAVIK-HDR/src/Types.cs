@@ -5,18 +5,12 @@ using System.IO;
 namespace WELLEVIK
 {
     /// <summary>
-    /// Answer of a loader, a manager or the helper. Each program of the project reads it under
-    /// its own names, so the names of one meaning share one value.
+    /// Answer of a loader, a manager or the helper.
     /// </summary>
     public enum OperationStatus
     {
         Success = 0,
-        Arrived = Success,
-        Normal = Success,
-        OK = Success,
-        Error = 1,
-        Fail = Error,
-        Failed = Error
+        Error = 1
     }
 
     /// <summary>
@@ -27,11 +21,8 @@ namespace WELLEVIK
     {
         Close = 0,
         LoadImage,
-        Loading = LoadImage,
         ResizeImage,
-        Resizing = ResizeImage,
         RotateImage,
-        Rotating = RotateImage,
         CopyImageTo,
         CopyImageFrom,
         CopyImageToUS,
@@ -59,7 +50,6 @@ namespace WELLEVIK
         HDR,
         Other,
         RAW,
-        raw_rgb = RAW,
         ARW,
         dng,
         hdr_brivavik,
@@ -73,10 +63,7 @@ namespace WELLEVIK
     {
         sRGB = 0,
         AdobeRGB,
-        Adobe1998 = AdobeRGB,
-        AdobeRGB_1998 = AdobeRGB,
-        ProPhotoRGB,
-        ProPhoto_RGB = ProPhotoRGB
+        ProPhotoRGB
     }
 
     /// <summary>
@@ -85,7 +72,6 @@ namespace WELLEVIK
     public enum SelectedImage
     {
         Lightness = 0,
-        No = Lightness,
         Color = 1,
         MustDeghosting = 2
     }

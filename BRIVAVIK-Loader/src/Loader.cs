@@ -119,7 +119,7 @@ namespace WELLEVIK
 
                 switch (command.Command)
                 {
-                    case LoaderCommand.Loading:
+                    case LoaderCommand.LoadImage:
                         RAWColorSpace = command.RAWColorSpace; 
                         NoiseReduction = command.NoiseReduction; 
                         this.LoadImage();
@@ -127,13 +127,13 @@ namespace WELLEVIK
                         if (Status == OperationStatus.Success)
                             this.Send(ImageData);
                         break;
-                    case LoaderCommand.Resizing:
+                    case LoaderCommand.ResizeImage:
                         this.Resize(command.Scale);
                         this.Send(Status);
                         if (Status == OperationStatus.Success)
                             this.Send(ImageData);
                         break;
-                    case LoaderCommand.Rotating:
+                    case LoaderCommand.RotateImage:
                         this.Rotate(command.Coordinates);
                         this.Send(Status);
                         if (Status == OperationStatus.Success)
