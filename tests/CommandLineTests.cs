@@ -39,7 +39,7 @@ namespace WELLEVIK.Tests
 
             commandLine = new CommandLine(new[] { "-tiff16", "-neutral", "-tiff8", a });
 
-            Assert.Equal(CommandLine.Preset.Neural, commandLine.Parameters);
+            Assert.Equal(CommandLine.Preset.Neutral, commandLine.Parameters);
             Assert.True(commandLine.Tiff && !commandLine.Tiff16);
             Assert.Equal(Path.Combine(TestFiles.Folder, "a_HDR.tif"), commandLine.OutputFilePath);
 

@@ -9,7 +9,7 @@ namespace WELLEVIK
     /// </summary>
     public class CommandLine
     {
-        public enum Preset { Default, Dramatic, Interior, LDR, Natural, Neural, Night, Soft }
+        public enum Preset { Default, Dramatic, Interior, LDR, Natural, Neutral, Night, Soft }
 
         public List<string> Files = new List<string>();
         public bool Align = true;
@@ -65,7 +65,7 @@ namespace WELLEVIK
                         case "-interior": Parameters = Preset.Interior; break;
                         case "-ldr": Parameters = Preset.LDR; break;
                         case "-natural": Parameters = Preset.Natural; break;
-                        case "-neutral": Parameters = Preset.Neural; break;
+                        case "-neutral": Parameters = Preset.Neutral; break;
                         case "-night": Parameters = Preset.Night; break;
                         case "-soft": Parameters = Preset.Soft; break;
                         case "-jpeg": Tiff = false; Tiff16 = false; break;

@@ -4,16 +4,16 @@ namespace WELLEVIK
 {
     public class Configuration
     {
-        public Configuration(int rozmiar1, int rozmiar2)
+        public Configuration(int width, int height)
         {
-            Rozmiar1 = rozmiar1;
-            Rozmiar2 = rozmiar2;
+            Width = width;
+            Height = height;
         }
 
-        public int Rozmiar1 { get; set; }
-        public int Rozmiar2 { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
         /// <summary>
-        /// Fits the source aspect into Rozmiar1 by Rozmiar2, width first and then height if too
+        /// Fits the source aspect into Width by Height, width first and then height if too
         /// tall, each side at least 1. Example: 4000x3000 into 800x800 gives 800x600. Returns null
         /// for an empty box or a result not strictly smaller in both dimensions.
         /// </summary>
@@ -24,13 +24,13 @@ namespace WELLEVIK
             int w2 = 0;
             int h2 = 0;
 
-            var w = Rozmiar1 - w2;
+            var w = Width - w2;
             if (w <= 0) return null;
             var h = (int)((float)w * srcHeight / srcWidth + 0.5f);
             if (h == 0) h = 1;
-            if (h+h2 > Rozmiar2)
+            if (h+h2 > Height)
             {
-                h = Rozmiar2 - h2;
+                h = Height - h2;
                 if (h <= 0) return null;
                 w = (int)((float)h * srcWidth / srcHeight + 0.5f);
                 if (w == 0) w = 1;

@@ -311,12 +311,12 @@ namespace WELLEVIK
         {
             Bitmap bitmap = new Bitmap(this.ThumbnailBitmap.Width, this.ThumbnailBitmap.Height);
 
-            float[] BrightnessPoints = new float[360];
+            float[] BrightnessTable = new float[360];
             float[] LightsBrightnessTable = new float[360];
 
             float[] MicrodetailsTable = new float[360];
             float[] MicrocontrastTable = new float[360];
-            float[] LightsMircrodetailsTable = new float[360];
+            float[] LightsMicrodetailsTable = new float[360];
 
             float[] SaturationTable = new float[360];
             float[] LightsSaturationTable = new float[360];
@@ -326,12 +326,12 @@ namespace WELLEVIK
 
             // Each control-point curve is resampled into a 360-entry table. Curve tables and mask
             // settings still come from the shared Parameters statics.
-            ResamplingService.Resample(parameters.BrightnessPoints, BrightnessPoints);
+            ResamplingService.Resample(parameters.BrightnessPoints, BrightnessTable);
             ResamplingService.Resample(parameters.LightsBrightnessPoints, LightsBrightnessTable);
             ResamplingService.Resample(parameters.MicrodetailsPoints, MicrodetailsTable);
             
             ResamplingService.Resample(parameters.MicrocontrastPoints, MicrocontrastTable);
-            ResamplingService.Resample(parameters.LightsMicrodetailsPoints, LightsMircrodetailsTable);
+            ResamplingService.Resample(parameters.LightsMicrodetailsPoints, LightsMicrodetailsTable);
 
             ResamplingService.Resample(parameters.SaturationPoints, SaturationTable);
             ResamplingService.Resample(parameters.LightsSaturationPoints, LightsSaturationTable);
@@ -341,13 +341,13 @@ namespace WELLEVIK
 
 
             fixed (BufferHDR** p2 = &this.ThumbnailBuffer)
-            fixed (float* p3A = BrightnessPoints,
+            fixed (float* p3A = BrightnessTable,
                 p3B = MicrodetailsTable,
                 p3C = MicrocontrastTable,
                 p3D = SaturationTable,
                 p3E = HueTable,
                 p3F = LightsBrightnessTable,
-                p3G = LightsMircrodetailsTable,
+                p3G = LightsMicrodetailsTable,
                 p3H = LightsSaturationTable,
                 p3I = LightsHueTable)
             fixed (int* p4A = Parameters.SCurveTable,
@@ -858,45 +858,45 @@ namespace WELLEVIK
         /// </summary>
         private unsafe BufferHDR* GetBuffer(Parameters parameters)
         {
-            float[] BrightnessPoints = new float[360];
-            float[] LightsBrightnessPoints = new float[360];
+            float[] BrightnessTable = new float[360];
+            float[] LightsBrightnessTable = new float[360];
 
-            float[] MicrodetailsPoints = new float[360];
-            float[] MicrocontrastPoints = new float[360];
-            float[] LightsMicrodetailsPoints = new float[360];
+            float[] MicrodetailsTable = new float[360];
+            float[] MicrocontrastTable = new float[360];
+            float[] LightsMicrodetailsTable = new float[360];
 
-            float[] SaturationPoints = new float[360];
-            float[] LightsSaturationPoints = new float[360];
+            float[] SaturationTable = new float[360];
+            float[] LightsSaturationTable = new float[360];
 
-            float[] HuePoints = new float[360];
-            float[] LightsHuePoints = new float[360];
+            float[] HueTable = new float[360];
+            float[] LightsHueTable = new float[360];
 
-            ResamplingService.Resample(parameters.BrightnessPoints, BrightnessPoints);
-            ResamplingService.Resample(parameters.LightsBrightnessPoints, LightsBrightnessPoints);
-            ResamplingService.Resample(parameters.MicrodetailsPoints, MicrodetailsPoints);
+            ResamplingService.Resample(parameters.BrightnessPoints, BrightnessTable);
+            ResamplingService.Resample(parameters.LightsBrightnessPoints, LightsBrightnessTable);
+            ResamplingService.Resample(parameters.MicrodetailsPoints, MicrodetailsTable);
             
-            ResamplingService.Resample(parameters.MicrocontrastPoints, MicrocontrastPoints);
-            ResamplingService.Resample(parameters.LightsMicrodetailsPoints, LightsMicrodetailsPoints);
+            ResamplingService.Resample(parameters.MicrocontrastPoints, MicrocontrastTable);
+            ResamplingService.Resample(parameters.LightsMicrodetailsPoints, LightsMicrodetailsTable);
 
-            ResamplingService.Resample(parameters.SaturationPoints, SaturationPoints);
-            ResamplingService.Resample(parameters.LightsSaturationPoints, LightsSaturationPoints);
+            ResamplingService.Resample(parameters.SaturationPoints, SaturationTable);
+            ResamplingService.Resample(parameters.LightsSaturationPoints, LightsSaturationTable);
             
-            ResamplingService.Resample(parameters.HuePoints, HuePoints);
-            ResamplingService.Resample(parameters.LightsHuePoints, LightsHuePoints);
+            ResamplingService.Resample(parameters.HuePoints, HueTable);
+            ResamplingService.Resample(parameters.LightsHuePoints, LightsHueTable);
 
             // UpdateParameters takes a BufferHDR**, so the pointer is first copied into a local
             // whose address can be passed.
             BufferHDR* ptr = (*this._StructHDR).Buffer;
 
-            fixed (float* p3A = BrightnessPoints,
-                p3B = MicrodetailsPoints,
-                p3C = MicrocontrastPoints,
-                p3D = SaturationPoints,
-                p3E = HuePoints,
-                p3F = LightsBrightnessPoints,
-                p3G = LightsMicrodetailsPoints,
-                p3H = LightsSaturationPoints,
-                p3I = LightsHuePoints)
+            fixed (float* p3A = BrightnessTable,
+                p3B = MicrodetailsTable,
+                p3C = MicrocontrastTable,
+                p3D = SaturationTable,
+                p3E = HueTable,
+                p3F = LightsBrightnessTable,
+                p3G = LightsMicrodetailsTable,
+                p3H = LightsSaturationTable,
+                p3I = LightsHueTable)
             fixed (int* p4A = Parameters.SCurveTable,
                 p4B = Parameters.SCurveTableR,
                 p4C = Parameters.SCurveTableG,

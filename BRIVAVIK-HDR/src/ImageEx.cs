@@ -390,7 +390,7 @@ namespace WELLEVIK
         /// source, so the source must be at least 2x2. Example: 5 columns to 8 gives a step of 0.5,
         /// so column 7 samples 3.5, halfway between columns 3 and 4.
         /// </summary>
-        unsafe static byte[,] Powiekszenie(byte[,] src, int srcWidth, int srcHeight, int dstWidth, int dstHeight)
+        unsafe static byte[,] Enlarge(byte[,] src, int srcWidth, int srcHeight, int dstWidth, int dstHeight)
         {
             byte[,] dst = new byte[dstHeight, dstWidth];
 
@@ -492,7 +492,7 @@ namespace WELLEVIK
             }
         }
 
-        static byte[,] Pomniejszenie2(byte[,] src, int sizeX, int sizeY, int dstWidth, int dstHeight)
+        static byte[,] ShrinkResampled(byte[,] src, int sizeX, int sizeY, int dstWidth, int dstHeight)
         {
             var r = (float)dstWidth / sizeX;
             var width = (int)(sizeX * r + 0.5f);
@@ -530,7 +530,7 @@ namespace WELLEVIK
         /// Area averaging. Each destination pixel is the mean of the source rectangle it covers,
         /// with partly covered edge rows and columns weighted by their covered fraction.
         /// </summary>
-        static unsafe byte[,] Pomniejszenie(byte[,] src, int srcWidth, int srcHeight, int dstWidth, int dstHeight)
+        static unsafe byte[,] Shrink(byte[,] src, int srcWidth, int srcHeight, int dstWidth, int dstHeight)
         {
             byte[,] dst = new byte[dstHeight, dstWidth];
 
@@ -681,14 +681,14 @@ namespace WELLEVIK
 
                 // Area averaging applies unless the target is at least as large in both
                 // dimensions. A side that grows while the other shrinks is area-averaged too.
-                bool pomniejszenie = true;
+                bool shrink = true;
                 if (rect.Width >= srcData.Width && rect.Height >= srcData.Height)
-                    pomniejszenie = false;
+                    shrink = false;
                 byte[,] tempDst;
-                if (pomniejszenie)
-                    tempDst = Pomniejszenie(sharpenedImage, srcData.Width, srcData.Height, rect.Width, rect.Height);
+                if (shrink)
+                    tempDst = Shrink(sharpenedImage, srcData.Width, srcData.Height, rect.Width, rect.Height);
                 else
-                    tempDst = Powiekszenie(sharpenedImage, srcData.Width, srcData.Height, rect.Width, rect.Height);
+                    tempDst = Enlarge(sharpenedImage, srcData.Width, srcData.Height, rect.Width, rect.Height);
                 
                 if (wmData != null)
                 {

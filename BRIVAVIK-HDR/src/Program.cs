@@ -146,7 +146,7 @@ namespace WELLEVIK
                     case CommandLine.Preset.Interior: parameters = Parameters.Interior; break;
                     case CommandLine.Preset.LDR: parameters = Parameters.LDR; break;
                     case CommandLine.Preset.Natural: parameters = Parameters.Natural; break;
-                    case CommandLine.Preset.Neural: parameters = Parameters.Neutral; break;
+                    case CommandLine.Preset.Neutral: parameters = Parameters.Neutral; break;
                     case CommandLine.Preset.Night: parameters = Parameters.Night; break;
                     case CommandLine.Preset.Soft: parameters = Parameters.Soft; break;
                     default: parameters = Parameters.Default; break;

@@ -166,8 +166,8 @@ namespace WELLEVIK
         /// Zwraca tablicę punktów uzyskaną poprzez przeprowadzenie resamplingu przekazanych punktów
         /// </summary>
         /// <param name="points">Punkty wejściowe</param>
-        /// <param name="_Output">Tablica wyjściowa</param>
-        public static void Resample(List<PointLCH> points, float[] _Output)
+        /// <param name="output">Tablica wyjściowa</param>
+        public static void Resample(List<PointLCH> points, float[] output)
         {
             int j = UpdateTmpBuffer(points);
 
@@ -187,7 +187,7 @@ namespace WELLEVIK
             // skipped. j * 3 here still counts all three copies.
             if (j > 4)
             {
-                int buffer2 = 0;
+                int count = 0;
                 for (i = 0; i < j * 3; i++)
                 {
                     if (_TmpBuffer[i].X > _TmpBuffer[i + 1].X)
@@ -204,10 +204,10 @@ namespace WELLEVIK
                     }
                     else if (_TmpBuffer[i].X < _TmpBuffer[i + 1].X)
                     {
-                        _Points[buffer2++] = _TmpBuffer[i];
+                        _Points[count++] = _TmpBuffer[i];
                     }
                 }
-                j = buffer2;
+                j = count;
             }
             else
             {
@@ -222,7 +222,7 @@ namespace WELLEVIK
 
             // int.MinValue marks degrees not yet written.
             for (i = 0; i < width; i++)
-                _Output[i] = int.MinValue;
+                output[i] = int.MinValue;
 
             // Each segment between consecutive points gets 360 / j buffer samples, whatever its
             // width in degrees. Example: j = 12 gives 30, so a 10-degree segment advances 3
@@ -246,7 +246,7 @@ namespace WELLEVIK
                     if (j > 4)
                     {
                         if (n2 >= width && n2 < width * 2)
-                            _Output[n2 - width] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
+                            output[n2 - width] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
                     }
                     else
                     {
@@ -256,16 +256,16 @@ namespace WELLEVIK
                         if (idx < 0)
                         {
                             idx = idx + width;
-                            _Output[idx] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
+                            output[idx] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
                         }
                         else if (idx >= width)
                         {
                             idx = idx - width;
-                            _Output[idx] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
+                            output[idx] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
                         }
-                        else if (_Output[idx] == int.MinValue)
+                        else if (output[idx] == int.MinValue)
                         {
-                            _Output[idx] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
+                            output[idx] = t1 * _Buffer[tmpX] + t2 * _Buffer[tmpX2];
                         }
                     }
                 }

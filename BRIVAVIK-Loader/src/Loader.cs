@@ -518,14 +518,14 @@ namespace WELLEVIK
 
         private unsafe void _LoadHDRImage()
         {
-            IntPtr _ExpData;
+            IntPtr expData;
 
             if(this.ImageType == ImageType.HDR)
-                _ExpData = HDREngine.GetExposureFromHdrFile(this.FileName, 1);
+                expData = HDREngine.GetExposureFromHdrFile(this.FileName, 1);
             else
-                _ExpData = HDREngine.GetExposureFromExrFile(this.FileName, 1);
+                expData = HDREngine.GetExposureFromExrFile(this.FileName, 1);
             fixed(UnsafeImage* img = &_Image)
-                HDREngine.LoaderCreateImage32(_ExpData, img);
+                HDREngine.LoaderCreateImage32(expData, img);
                 
                 ImageData.ImageType = ImageType.HDR;
                 ImageData.Width = _Image.Width;
