@@ -19,9 +19,9 @@ namespace WELLEVIK
         public unsafe void CreateThumbnail()
         {
             Size size;
-            fixed (StructHDR** p = &this._StructHDR)
-            fixed (BufferHDR** p2 = &this.ThumbnailBuffer)
-                size = HDR.NewThumbnailBuffer(p, p2);
+            fixed (StructHDR** structPtr = &this._StructHDR)
+            fixed (BufferHDR** thumbnailPtr = &this.ThumbnailBuffer)
+                size = HDR.NewThumbnailBuffer(structPtr, thumbnailPtr);
 
             if (this.ThumbnailBitmap != null)
                 this.ThumbnailBitmap.Dispose();

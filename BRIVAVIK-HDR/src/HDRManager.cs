@@ -177,45 +177,45 @@ namespace WELLEVIK
 
             this.UpdateBuffer(size);
 
-            fixed (StructHDR** p = &this._StructHDR)
-            fixed (BufferHDR** p2 = &this._BufferHDR)
+            fixed (StructHDR** structPtr = &this._StructHDR)
+            fixed (BufferHDR** bufferPtr = &this._BufferHDR)
             {
                 // These fixed blocks pin the shared tables while the engine reads them through the
                 // raw pointers placed in ip. The pointers are valid only inside the block, so
                 // UpdateParameters and UpdateBitmap must run here.
-                fixed (float* p3A = Parameters.SBrightnessTable,
-                    p3B = Parameters.SMicrodetailsTable,
-                    p3C = Parameters.SMicrocontrastTable,
-                    p3D = Parameters.SSaturationTable,
-                    p3E = Parameters.SHueTable,
-                    p3F = Parameters.SLightsBrightnessTable,
-                    p3G = Parameters.SLightsMicrodetailsTable,
-                    p3H = Parameters.SLightsSaturationTable,
-                    p3I = Parameters.SLightsHueTable)
-                fixed (int* p4A = Parameters.SCurveTable,
-                    p4B = Parameters.SCurveTableR,
-                    p4C = Parameters.SCurveTableG,
-                    p4D = Parameters.SCurveTableB)
+                fixed (float* btptr = Parameters.SBrightnessTable,
+                    mtptr = Parameters.SMicrodetailsTable,
+                    mctptr = Parameters.SMicrocontrastTable,
+                    stptr = Parameters.SSaturationTable,
+                    htptr = Parameters.SHueTable,
+                    lbtptr = Parameters.SLightsBrightnessTable,
+                    lmtptr = Parameters.SLightsMicrodetailsTable,
+                    lstptr = Parameters.SLightsSaturationTable,
+                    lhtptr = Parameters.SLightsHueTable)
+                fixed (int* ctptr = Parameters.SCurveTable,
+                    ctrptr = Parameters.SCurveTableR,
+                    ctgptr = Parameters.SCurveTableG,
+                    ctbptr = Parameters.SCurveTableB)
                 {
                     Int32 dpx, dpy, dsx, dsy;
                     // The engine reports back the drawn position and size, which are returned
                     // through rpx, rpy, rsx and rsy.
-                    HDREngine.UpdatePosition(p, position.X, position.Y, size.Width, size.Height, scale, p2, &dpx, &dpy, &dsx, &dsy, position_changed, scale_changed, Environment.ProcessorCount);
+                    HDREngine.UpdatePosition(structPtr, position.X, position.Y, size.Width, size.Height, scale, bufferPtr, &dpx, &dpy, &dsx, &dsy, position_changed, scale_changed, Environment.ProcessorCount);
 
                     ImageParameters ip = Parameters.Current.ImageParameters;
-                    ip.BrightnessTable = p3A;
-                    ip.MicrodetailsTable = p3B;
-                    ip.MicrocontrastTable = p3C;
-                    ip.SaturationTable = p3D;
-                    ip.HueTable = p3E;
-                    ip.LightsBrightnessTable = p3F;
-                    ip.LightsMicrodetailsTable = p3G;
-                    ip.LightsSaturationTable = p3H;
-                    ip.LightsHueTable = p3I;
-                    ip.CurveTable = p4A;
-                    ip.CurveTableR = p4B;
-                    ip.CurveTableG = p4C;
-                    ip.CurveTableB = p4D;
+                    ip.BrightnessTable = btptr;
+                    ip.MicrodetailsTable = mtptr;
+                    ip.MicrocontrastTable = mctptr;
+                    ip.SaturationTable = stptr;
+                    ip.HueTable = htptr;
+                    ip.LightsBrightnessTable = lbtptr;
+                    ip.LightsMicrodetailsTable = lmtptr;
+                    ip.LightsSaturationTable = lstptr;
+                    ip.LightsHueTable = lhtptr;
+                    ip.CurveTable = ctptr;
+                    ip.CurveTableR = ctrptr;
+                    ip.CurveTableG = ctgptr;
+                    ip.CurveTableB = ctbptr;
 
                     ImageParameters ipMask1 = Parameters.MaskImageParameters(1);
                     ImageParameters ipMask2 = Parameters.MaskImageParameters(2);
@@ -227,11 +227,11 @@ namespace WELLEVIK
                     ImageParameters ipMask8 = Parameters.MaskImageParameters(8);
                     ImageParameters ipMask9 = Parameters.MaskImageParameters(9);
 
-                    HDREngine.UpdateParameters(p2, ip, ipMask1, ipMask2, ipMask3, ipMask4, ipMask5, ipMask6, ipMask7, ipMask8, ipMask9, 0, Environment.ProcessorCount);
+                    HDREngine.UpdateParameters(bufferPtr, ip, ipMask1, ipMask2, ipMask3, ipMask4, ipMask5, ipMask6, ipMask7, ipMask8, ipMask9, 0, Environment.ProcessorCount);
                     GraphicsUnit gu = GraphicsUnit.Pixel;
                     // The stride is passed because GDI+ rows can be padded beyond Width * 3 bytes.
                     BitmapData bitmapData = bitmap.LockBits(Rectangle.Round(bitmap.GetBounds(ref gu)), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                    HDREngine.UpdateBitmap(p2, (byte*)bitmapData.Scan0.ToPointer(), bitmapData.Stride, Environment.ProcessorCount);
+                    HDREngine.UpdateBitmap(bufferPtr, (byte*)bitmapData.Scan0.ToPointer(), bitmapData.Stride, Environment.ProcessorCount);
                     bitmap.UnlockBits(bitmapData);
 
                     rpx = dpx;
@@ -252,37 +252,37 @@ namespace WELLEVIK
         /// </summary>
         public unsafe void UpdateThumbnail()
         {
-            fixed (BufferHDR** p2 = &this.ThumbnailBuffer)
+            fixed (BufferHDR** thumbnailPtr = &this.ThumbnailBuffer)
             {
-                fixed (float* p3A = Parameters.SBrightnessTable,
-                    p3B = Parameters.SMicrodetailsTable,
-                    p3C = Parameters.SMicrocontrastTable,
-                    p3D = Parameters.SSaturationTable,
-                    p3E = Parameters.SHueTable,
-                    p3F = Parameters.SLightsBrightnessTable,
-                    p3G = Parameters.SLightsMicrodetailsTable,
-                    p3H = Parameters.SLightsSaturationTable,
-                    p3I = Parameters.SLightsHueTable)
-                fixed (int* p4A = Parameters.SCurveTable,
-                    p4B = Parameters.SCurveTableR,
-                    p4C = Parameters.SCurveTableG,
-                    p4D = Parameters.SCurveTableB)
+                fixed (float* btptr = Parameters.SBrightnessTable,
+                    mtptr = Parameters.SMicrodetailsTable,
+                    mctptr = Parameters.SMicrocontrastTable,
+                    stptr = Parameters.SSaturationTable,
+                    htptr = Parameters.SHueTable,
+                    lbtptr = Parameters.SLightsBrightnessTable,
+                    lmtptr = Parameters.SLightsMicrodetailsTable,
+                    lstptr = Parameters.SLightsSaturationTable,
+                    lhtptr = Parameters.SLightsHueTable)
+                fixed (int* ctptr = Parameters.SCurveTable,
+                    ctrptr = Parameters.SCurveTableR,
+                    ctgptr = Parameters.SCurveTableG,
+                    ctbptr = Parameters.SCurveTableB)
                 {
                     ImageParameters ip = Parameters.Current.ImageParameters;
 
-                    ip.BrightnessTable = p3A;
-                    ip.MicrodetailsTable = p3B;
-                    ip.MicrocontrastTable = p3C;
-                    ip.SaturationTable = p3D;
-                    ip.HueTable = p3E;
-                    ip.LightsBrightnessTable = p3F;
-                    ip.LightsMicrodetailsTable = p3G;
-                    ip.LightsSaturationTable = p3H;
-                    ip.LightsHueTable = p3I;
-                    ip.CurveTable = p4A;
-                    ip.CurveTableR = p4B;
-                    ip.CurveTableG = p4C;
-                    ip.CurveTableB = p4D;
+                    ip.BrightnessTable = btptr;
+                    ip.MicrodetailsTable = mtptr;
+                    ip.MicrocontrastTable = mctptr;
+                    ip.SaturationTable = stptr;
+                    ip.HueTable = htptr;
+                    ip.LightsBrightnessTable = lbtptr;
+                    ip.LightsMicrodetailsTable = lmtptr;
+                    ip.LightsSaturationTable = lstptr;
+                    ip.LightsHueTable = lhtptr;
+                    ip.CurveTable = ctptr;
+                    ip.CurveTableR = ctrptr;
+                    ip.CurveTableG = ctgptr;
+                    ip.CurveTableB = ctbptr;
 
                     ImageParameters ipMask1 = Parameters.MaskImageParameters(1);
                     ImageParameters ipMask2 = Parameters.MaskImageParameters(2);
@@ -294,10 +294,10 @@ namespace WELLEVIK
                     ImageParameters ipMask8 = Parameters.MaskImageParameters(8);
                     ImageParameters ipMask9 = Parameters.MaskImageParameters(9);
 
-                    HDREngine.UpdateParameters(p2, ip, ipMask1, ipMask2, ipMask3, ipMask4, ipMask5, ipMask6, ipMask7, ipMask8, ipMask9, 0, Environment.ProcessorCount);
+                    HDREngine.UpdateParameters(thumbnailPtr, ip, ipMask1, ipMask2, ipMask3, ipMask4, ipMask5, ipMask6, ipMask7, ipMask8, ipMask9, 0, Environment.ProcessorCount);
                     GraphicsUnit gu = GraphicsUnit.Pixel;
                     BitmapData bitmapData = this.ThumbnailBitmap.LockBits(Rectangle.Round(this.ThumbnailBitmap.GetBounds(ref gu)), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                    HDREngine.UpdateBitmap(p2, (byte*)bitmapData.Scan0.ToPointer(), bitmapData.Stride, Environment.ProcessorCount);
+                    HDREngine.UpdateBitmap(thumbnailPtr, (byte*)bitmapData.Scan0.ToPointer(), bitmapData.Stride, Environment.ProcessorCount);
                     this.ThumbnailBitmap.UnlockBits(bitmapData);
                 }
             }
@@ -340,36 +340,36 @@ namespace WELLEVIK
             ResamplingService.Resample(parameters.LightsHuePoints, LightsHueTable);
 
 
-            fixed (BufferHDR** p2 = &this.ThumbnailBuffer)
-            fixed (float* p3A = BrightnessTable,
-                p3B = MicrodetailsTable,
-                p3C = MicrocontrastTable,
-                p3D = SaturationTable,
-                p3E = HueTable,
-                p3F = LightsBrightnessTable,
-                p3G = LightsMicrodetailsTable,
-                p3H = LightsSaturationTable,
-                p3I = LightsHueTable)
-            fixed (int* p4A = Parameters.SCurveTable,
-                p4B = Parameters.SCurveTableR,
-                p4C = Parameters.SCurveTableG,
-                p4D = Parameters.SCurveTableB)
+            fixed (BufferHDR** thumbnailPtr = &this.ThumbnailBuffer)
+            fixed (float* btptr = BrightnessTable,
+                mtptr = MicrodetailsTable,
+                mctptr = MicrocontrastTable,
+                stptr = SaturationTable,
+                htptr = HueTable,
+                lbtptr = LightsBrightnessTable,
+                lmtptr = LightsMicrodetailsTable,
+                lstptr = LightsSaturationTable,
+                lhtptr = LightsHueTable)
+            fixed (int* ctptr = Parameters.SCurveTable,
+                ctrptr = Parameters.SCurveTableR,
+                ctgptr = Parameters.SCurveTableG,
+                ctbptr = Parameters.SCurveTableB)
             {
                 ImageParameters ip = parameters.ImageParameters;
 
-                ip.BrightnessTable = p3A;
-                ip.MicrodetailsTable = p3B;
-                ip.MicrocontrastTable = p3C;
-                ip.SaturationTable = p3D;
-                ip.HueTable = p3E;
-                ip.LightsBrightnessTable = p3F;
-                ip.LightsMicrodetailsTable = p3G;
-                ip.LightsSaturationTable = p3H;
-                ip.LightsHueTable = p3I;
-                ip.CurveTable = p4A;
-                ip.CurveTableR = p4B;
-                ip.CurveTableG = p4C;
-                ip.CurveTableB = p4D;
+                ip.BrightnessTable = btptr;
+                ip.MicrodetailsTable = mtptr;
+                ip.MicrocontrastTable = mctptr;
+                ip.SaturationTable = stptr;
+                ip.HueTable = htptr;
+                ip.LightsBrightnessTable = lbtptr;
+                ip.LightsMicrodetailsTable = lmtptr;
+                ip.LightsSaturationTable = lstptr;
+                ip.LightsHueTable = lhtptr;
+                ip.CurveTable = ctptr;
+                ip.CurveTableR = ctrptr;
+                ip.CurveTableG = ctgptr;
+                ip.CurveTableB = ctbptr;
 
                 ImageParameters ipMask1 = Parameters.MaskImageParameters(1);
                 ImageParameters ipMask2 = Parameters.MaskImageParameters(2);
@@ -381,10 +381,10 @@ namespace WELLEVIK
                 ImageParameters ipMask8 = Parameters.MaskImageParameters(8);
                 ImageParameters ipMask9 = Parameters.MaskImageParameters(9);
 
-                HDREngine.UpdateParameters(p2, ip, ipMask1, ipMask2, ipMask3, ipMask4, ipMask5, ipMask6, ipMask7, ipMask8, ipMask9, 0, Environment.ProcessorCount);
+                HDREngine.UpdateParameters(thumbnailPtr, ip, ipMask1, ipMask2, ipMask3, ipMask4, ipMask5, ipMask6, ipMask7, ipMask8, ipMask9, 0, Environment.ProcessorCount);
                 GraphicsUnit gu = GraphicsUnit.Pixel;
                 BitmapData bitmapData = bitmap.LockBits(Rectangle.Round(bitmap.GetBounds(ref gu)), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                HDREngine.UpdateBitmap(p2, (byte*)bitmapData.Scan0.ToPointer(), bitmapData.Stride, Environment.ProcessorCount);
+                HDREngine.UpdateBitmap(thumbnailPtr, (byte*)bitmapData.Scan0.ToPointer(), bitmapData.Stride, Environment.ProcessorCount);
                 bitmap.UnlockBits(bitmapData);
             }
 
@@ -888,35 +888,35 @@ namespace WELLEVIK
             // whose address can be passed.
             BufferHDR* ptr = (*this._StructHDR).Buffer;
 
-            fixed (float* p3A = BrightnessTable,
-                p3B = MicrodetailsTable,
-                p3C = MicrocontrastTable,
-                p3D = SaturationTable,
-                p3E = HueTable,
-                p3F = LightsBrightnessTable,
-                p3G = LightsMicrodetailsTable,
-                p3H = LightsSaturationTable,
-                p3I = LightsHueTable)
-            fixed (int* p4A = Parameters.SCurveTable,
-                p4B = Parameters.SCurveTableR,
-                p4C = Parameters.SCurveTableG,
-                p4D = Parameters.SCurveTableB)
+            fixed (float* btptr = BrightnessTable,
+                mtptr = MicrodetailsTable,
+                mctptr = MicrocontrastTable,
+                stptr = SaturationTable,
+                htptr = HueTable,
+                lbtptr = LightsBrightnessTable,
+                lmtptr = LightsMicrodetailsTable,
+                lstptr = LightsSaturationTable,
+                lhtptr = LightsHueTable)
+            fixed (int* ctptr = Parameters.SCurveTable,
+                ctrptr = Parameters.SCurveTableR,
+                ctgptr = Parameters.SCurveTableG,
+                ctbptr = Parameters.SCurveTableB)
             {
                 ImageParameters ip = Parameters.Current.ImageParameters;
 
-                ip.BrightnessTable = p3A;
-                ip.MicrodetailsTable = p3B;
-                ip.MicrocontrastTable = p3C;
-                ip.SaturationTable = p3D;
-                ip.HueTable = p3E;
-                ip.LightsBrightnessTable = p3F;
-                ip.LightsMicrodetailsTable = p3G;
-                ip.LightsSaturationTable = p3H;
-                ip.LightsHueTable = p3I;
-                ip.CurveTable = p4A;
-                ip.CurveTableR = p4B;
-                ip.CurveTableG = p4C;
-                ip.CurveTableB = p4D;
+                ip.BrightnessTable = btptr;
+                ip.MicrodetailsTable = mtptr;
+                ip.MicrocontrastTable = mctptr;
+                ip.SaturationTable = stptr;
+                ip.HueTable = htptr;
+                ip.LightsBrightnessTable = lbtptr;
+                ip.LightsMicrodetailsTable = lmtptr;
+                ip.LightsSaturationTable = lstptr;
+                ip.LightsHueTable = lhtptr;
+                ip.CurveTable = ctptr;
+                ip.CurveTableR = ctrptr;
+                ip.CurveTableG = ctgptr;
+                ip.CurveTableB = ctbptr;
 
                 ImageParameters ipMask1 = Parameters.MaskImageParameters(1);
                 ImageParameters ipMask2 = Parameters.MaskImageParameters(2);
