@@ -19,29 +19,21 @@ namespace WELLEVIK
         /// </summary>
         Rectangle? _GetRectangle(int srcWidth, int srcHeight)
         {
-            Rectangle rect = new Rectangle();
-
-            int w2 = 0;
-            int h2 = 0;
-
-            var w = Width - w2;
+            var w = Width;
             if (w <= 0) return null;
             var h = (int)((float)w * srcHeight / srcWidth + 0.5f);
             if (h == 0) h = 1;
-            if (h+h2 > Height)
+            if (h > Height)
             {
-                h = Height - h2;
+                h = Height;
                 if (h <= 0) return null;
                 w = (int)((float)h * srcWidth / srcHeight + 0.5f);
                 if (w == 0) w = 1;
             }
 
-            rect = new Rectangle(0, 0, w, h);
             if (w >= srcWidth || h >= srcHeight) return null;
 
-
-            return rect;
-
+            return new Rectangle(0, 0, w, h);
         }
 
         public Rectangle? GetRectangle(int srcWidth, int srcHeight)

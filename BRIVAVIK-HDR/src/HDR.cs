@@ -181,7 +181,7 @@ namespace WELLEVIK
             bool updateImage = true;
             // The scale is compared before _Scale is overwritten further down, so this comparison
             // must stay ahead of that assignment.
-            bool updateScale = (_Scale == scale) ? false : true;
+            bool updateScale = _Scale != scale;
 
             // When position, size and scale are all unchanged, the engine only reapplies the
             // parameters and skips the costly image and scale rebuild.

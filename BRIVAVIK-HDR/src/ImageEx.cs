@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace WELLEVIK
@@ -56,13 +55,11 @@ namespace WELLEVIK
             int srcHeight = src.GetLength(0);
             int srcWidth = src.GetLength(1);
 
-            float[,] dst = new float[srcHeight - 8, (int)(srcWidth)];
+            float[,] dst = new float[srcHeight - 8, srcWidth];
 
             // Strength 1 gives a factor of 1.7, and the factor grows faster than linearly with
             // strength.
             var factor = (float) Math.Pow(strength, 1.3) * 1.7f;
-
-            float[] buffer = new float[9];
 
             for (int y = 2; y < srcHeight - 6; y++)
             {
@@ -70,7 +67,6 @@ namespace WELLEVIK
                 fixed (float* pSrc1 = &src[y, 0])
                 fixed (float* pSrc2 = &src[y + 1, 0])
                 fixed (float* pDst = &dst[y - 2, 0])
-                fixed (float* pBuffer = buffer)
                 {
                     for (int x = 1; x < srcWidth - 1; x++)
                     {
@@ -632,7 +628,6 @@ namespace WELLEVIK
         /// </summary>
         static void Convert(BitmapData srcData, BitmapData dstData, Rectangle rect, int color1, float strength, BitmapData wmData, Rectangle wmRect, int wmcol1, int wmcol2, int wmcol3, bool sharpen = true)
         {
-            var tempPtr = Marshal.AllocHGlobal(srcData.Width * srcData.Height);
             unsafe
             {
                 var colorPtr = srcData.Scan0.ToPointer();
@@ -742,7 +737,6 @@ namespace WELLEVIK
                     }
                 }
             }
-            Marshal.FreeHGlobal(tempPtr);
         }
         /// <summary>
         /// GetRectangle returns null unless the result is strictly smaller than the source in both

@@ -199,7 +199,6 @@ namespace WELLEVIK
 				// The first image is the reference with zero offsets. The same struct is passed to
 				// every Align call and never reset.
 				Coordinates coordinates = new Coordinates() { X1 = 0, X2 = 0, X3 = 0, X4 = 0, Y1 = 0, Y2 = 0, Y3 = 0, Y4 = 0 };
-				Coordinates * pcoordinates = &coordinates;
 				
 				list[0].Coordinates = coordinates;
 					
@@ -222,7 +221,7 @@ namespace WELLEVIK
 					NStatus->Counter++;
 					if (list[i].Status == OperationStatus.Error) { Status = OperationStatus.Error; return; }
 					
-					HDREngine.Align(buffers[n].Pointer, buffers[1 - n].Pointer, pcoordinates, Environment.ProcessorCount);
+					HDREngine.Align(buffers[n].Pointer, buffers[1 - n].Pointer, &coordinates, Environment.ProcessorCount);
 						
 					list[i].Coordinates = coordinates;
 						

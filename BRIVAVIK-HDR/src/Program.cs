@@ -212,8 +212,7 @@ namespace WELLEVIK
             else
             {
                 // JPEG quality is fixed at 95.
-                int? quality = 95;
-                _HDR.SaveJpeg(commandLine.OutputFilePath, quality.Value, commandLine.ConvertProfile, parameters);
+                _HDR.SaveJpeg(commandLine.OutputFilePath, 95, commandLine.ConvertProfile, parameters);
             }
         }
 

@@ -45,9 +45,7 @@ namespace WELLEVIK
                 return;
             }
 
-            int oWidth = iWidth;
-
-            double scale = (double)(nWidth) / (double)(oWidth);
+            double scale = (double)nWidth / iWidth;
             double width = 1.0;
 
             ContributorEntry[] contributor = new ContributorEntry[nWidth];
@@ -66,7 +64,7 @@ namespace WELLEVIK
 
                 // determine first and last original pixels this new pixel relates to.
                 contributor[i].wsum = 0.0;
-                end = ((double)(i) + 0.5) / scale;
+                end = (i + 0.5) / scale;
                 left = (int)(Math.Floor(end - width));
                 // The window from floor(end - 1) to ceil(end + 1) spans at most four pixels, so
                 // four slots suffice.
@@ -75,12 +73,12 @@ namespace WELLEVIK
                 for (j = left; j <= right; j++)
                 {
                     // find weight for original pixel j which will contribute to new pixel i
-                    radius = end - (double)(j) - 0.5;
+                    radius = end - j - 0.5;
                     if ((radius >= -1.0) && (radius <= 1.0))
                     {
                         // Example: a sample 0.25 steps off centre gets (cos(pi / 4) + 1) / 2,
                         // about 0.85.
-                        weight = (Math.Cos(radius * System.Math.PI) + 1) / 2;
+                        weight = (Math.Cos(radius * Math.PI) + 1) / 2;
                     }
                     else
                     {
@@ -95,14 +93,14 @@ namespace WELLEVIK
                     int jj = j;
                     if (j < 0)
                     {
-                        jj = oWidth - 1;
+                        jj = iWidth - 1;
                     }
-                    else if (j >= oWidth)
+                    else if (j >= iWidth)
                     {
                         jj = 0;
                     }
-                    contributor[i].p[contributor[i].n].pixel = (int)(jj);
-                    contributor[i].p[contributor[i].n].weight = (double)(weight);
+                    contributor[i].p[contributor[i].n].pixel = jj;
+                    contributor[i].p[contributor[i].n].weight = weight;
                     contributor[i].wsum += weight;
                     contributor[i].n++;
                 }
@@ -117,7 +115,7 @@ namespace WELLEVIK
                 }
                 // Rotates the output left by nWidth / (2 * oWidth) in integer division; 12 inputs
                 // to 360 shift by 15. Negative indices wrap to the end.
-                int x = i - nWidth / (oWidth * 2);
+                int x = i - nWidth / (iWidth * 2);
                 if (x < 0)
                     x += nWidth;
                 _Buffer[x] =

@@ -581,9 +581,8 @@ namespace WELLEVIK
         }
         public unsafe void Rotate(Coordinates coordinates)
         {
-            Coordinates* c = &coordinates;
             fixed(UnsafeImage* img = &_Image)
-                HDREngine.LoaderRotateImage(img, c);
+                HDREngine.LoaderRotateImage(img, &coordinates);
             ImageData.Width = _Image.Width;
             ImageData.Height= _Image.Height;
         }

@@ -15,7 +15,7 @@ namespace WELLEVIK
         {
             if (args.Length == 0) return;
             var process = Process.GetProcessById(int.Parse(args[1]));
-            bool recovery = int.Parse(args[2]) == 1 ? true : false;
+            bool recovery = int.Parse(args[2]) == 1;
             var th1 = new Thread(()=>
             {
                 var loader = new Loader(args[0].Replace("\"", ""), recovery);
