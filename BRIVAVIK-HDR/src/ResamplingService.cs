@@ -113,7 +113,7 @@ namespace WELLEVIK
                 {
                     sum += _Input[contributor[i].p[j].pixel] * contributor[i].p[j].weight;
                 }
-                // Rotates the output left by nWidth / (2 * oWidth) in integer division; 12 inputs
+                // Rotates the output left by nWidth / (2 * iWidth) in integer division; 12 inputs
                 // to 360 shift by 15. Negative indices wrap to the end.
                 int x = i - nWidth / (iWidth * 2);
                 if (x < 0)
